@@ -1,0 +1,10 @@
+namespace GarriRio.MVVM
+{
+    public class ModelBase : NotificationBase
+    {
+        public ModelBase()
+        {
+
+        }
+    }
+}

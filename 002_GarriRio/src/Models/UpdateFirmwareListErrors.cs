@@ -1,0 +1,11 @@
+namespace GarriRio.Models
+{
+    public enum UpdateFirmwareListErrors
+    {
+        None,
+        DownloadError,
+        ParseError,
+        IsIdle,
+        NotSpecified,
+    }
+}

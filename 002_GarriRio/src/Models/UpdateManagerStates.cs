@@ -1,0 +1,8 @@
+namespace GarriRio.Models
+{
+    public enum UpdateManagerStates
+    {
+        Idle,
+        UpdatingFirmwareList,
+    }
+}

@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using System.Management;
+using System.Threading.Tasks;
+
+namespace GarriRio.Models.WMI
+{
+    public class LogicalDriveModel
+    {
+        #region METHODS
+        public static List<LogicalDriveModel> GetLogicalDriveFromPartition(string deviceID)
+        {
+            List<LogicalDriveModel> drives = new List<LogicalDriveModel>();
+
+            ManagementObjectSearcher moc = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID=\"" + deviceID?.Replace("\"", "\\\"") + "\"} WHERE AssocClass = Win32_LogicalDiskToPartition");
+
+            foreach (ManagementObject mo in moc.Get())
+            {
+                drives.Add(new LogicalDriveModel() { DeviceID = mo["DeviceID"].ToString() });
+            }
+
+            return drives;
+        }
+
+        public static async Task<List<LogicalDriveModel>> GetLogicalDriveFromPartitionAsync(string deviceID)
+        {
+            return await Task.Run(() => GetLogicalDriveFromPartition(deviceID));
+        }
+        #endregion
+
+        #region PROPERTY
+        public string DeviceID
+        {
+            get; private set;
+        }
+        #endregion
+    }
+}
