@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds every project and runs every test.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build BTRUpdater.slnx
+dotnet test tests/Tests.csproj --no-build
