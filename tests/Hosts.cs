@@ -43,6 +43,32 @@ namespace Tests
         }
     }
 
+    // A socat pty pair: the program opens Port, the stand-in (or the test) the other end.
+    public sealed class PtyPair : IDisposable
+    {
+        public readonly string Port;
+        public readonly string Other;
+        readonly Process socat;
+
+        public PtyPair()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            Port = Path.Combine(dir, "port");
+            Other = Path.Combine(dir, "other");
+            socat = Process.Start("socat", $"pty,raw,echo=0,link={Port} pty,raw,echo=0,link={Other}");
+            for (int i = 0; i < 100 && !(File.Exists(Port) && File.Exists(Other)); i++)
+            {
+                System.Threading.Thread.Sleep(20);
+            }
+        }
+
+        public void Dispose()
+        {
+            socat.Kill();
+            socat.WaitForExit();
+        }
+    }
+
     // The update server stand-in over a temporary folder; reports land in Reports.
     public sealed class UpdateServer : IDisposable
     {

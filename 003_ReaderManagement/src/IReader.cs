@@ -42,7 +42,7 @@ namespace ReaderManagement
     /// <summary>
     /// Event indicate that confif data have been read.
     /// </summary>
-    public delegate void CFGRegEventHandler(object sender, CFGRegEventArgs e);
+    public delegate void CFGRegEventHandler(object sender, ReadRegisterEventArgs e);
     /// <summary>
     /// Event indicate that the TAG memory has changed.
     /// </summary>

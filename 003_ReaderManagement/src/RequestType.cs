@@ -31,6 +31,15 @@ namespace ReaderManagement
 
         }
 
+        /// <summary>
+        /// The arguments go to Parameters[0], where the parsers read them, and to Arguments.
+        /// </summary>
+        public Request(object toSend, RequestType type, EventArgs arguments)
+            : this(toSend, type, new object[] { arguments }, null, arguments as RequestEventArgs)
+        {
+
+        }
+
         public Request(object toSend, RequestType type, object[] parameters, Object identifier)
             : this(toSend, type, parameters, identifier, null)
         {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Threading;
-using NativeInterface;
 using System.IO.Ports;
 using System.Runtime.CompilerServices;
 
@@ -664,32 +663,6 @@ namespace ReaderManagement
         }
 
         /// <summary>
-        /// A parameter struct for the ReadConfig event.
-        /// </summary>
-        public class ReadConfigRegisterEventArgs
-        {
-            /// <summary>
-            /// Gets or sets the content of the register.
-            /// </summary>
-            /// <value>The value of the register.</value>
-            public int[] Content
-            {
-                get;
-                set;
-            }
-
-            /// <summary>
-            /// Gets or sets the identifier.
-            /// </summary>
-            /// <value>The identifier.</value>
-            public object Identifier
-            {
-                get;
-                set;
-            }
-        }
-
-        /// <summary>
         /// This triggers when a ReadConfigRegister was successful.
         /// </summary>
         public event EventHandler<ReadConfigRegisterEventArgs> readConfigRegisterSuccessfulAdv
@@ -790,43 +763,6 @@ namespace ReaderManagement
             add { cm += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove { cm -= value; }
-        }
-
-        /// <summary>
-        /// A parameter struct for the WriteConfigRegister event.
-        /// </summary>
-        public class WriteConfigRegisterEventArgs : RequestEventArgs
-        {
-            /// <summary>
-            /// Gets or sets the address of the register.
-            /// </summary>
-            /// <value>The address of the register.</value>
-            public byte Register
-            {
-                get;
-                set;
-            }
-
-            /// <summary>
-            /// Gets or sets the value written to the register.
-            /// </summary>
-            /// <value>The new value.</value>
-            public byte Value
-            {
-                get;
-                set;
-            }
-
-            /// <summary>
-            /// Gets or sets an object which was set in the request to 
-            /// recognize the request when the event triggers.
-            /// </summary>
-            /// <value>The identifier.</value>
-            public object Identifier
-            {
-                get;
-                set;
-            }
         }
 
         /// <summary>

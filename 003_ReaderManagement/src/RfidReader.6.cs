@@ -4,7 +4,6 @@ using System.Threading;
 using System.IO.Ports;
 using FTD2XX_NET;
 using System.ServiceModel;
-using ReaderManagement.ManagementService;
 using System.Security.AccessControl;
 using System;
 

@@ -88,16 +88,16 @@ namespace ReaderManagement
                 case RequestType.WriteConfigRegister:
                     if (success)
                     {
-                        TriggerEventInGuiContext(WriteConfigRegisterSuccessfulGui);
+                        TriggerEventInGuiContext(cl);
                         // Reads the event args from CurrentRequest.Parameters[0], so the request
                         // must have been queued with that argument in the first slot; a different
                         // type there yields null args.
-                        TriggerEventInContext(WriteConfigRegisterSuccessful, CurrentRequest.Parameters[0] as WriteConfigRegisterEventArgs);
+                        TriggerEventInContext(cn, CurrentRequest.Parameters[0] as WriteConfigRegisterEventArgs);
                     }
                     else
                     {
-                        TriggerEventInGuiContext(WriteConfigRegisterNotSuccessfulGui);
-                        TriggerEventInContext(WriteConfigRegisterNotSuccessful, CurrentRequest.Parameters[0] as WriteConfigRegisterEventArgs);
+                        TriggerEventInGuiContext(ck);
+                        TriggerEventInContext(cm, CurrentRequest.Parameters[0] as WriteConfigRegisterEventArgs);
                     }
                     break;
 
@@ -105,8 +105,8 @@ namespace ReaderManagement
                 case RequestType.ReadConfigRegister:
                     if (!success)
                     {
-                        TriggerEventInGuiContext(ReadConfigRegisterNotSuccessfulGui);
-                        TriggerEventInContext(ReadConfigRegisterNotSuccessful, new ReadConfigRegisterEventArgs()
+                        TriggerEventInGuiContext(cg);
+                        TriggerEventInContext(ci, new ReadConfigRegisterEventArgs()
                         {
                             Identifier = CurrentRequest.Identifier
                         });
@@ -155,7 +155,7 @@ namespace ReaderManagement
                     break;
                 case RequestType.GetBatteryChargeState:
                     // Raised for both outcomes; the handler cannot tell success from failure.
-                    TriggerEventInGuiContext(GetBatteryChargeStateSuccessful);
+                    TriggerEventInGuiContext(cq);
                     break;
                 case RequestType.ChangeBatteryChargeCurrent:
                     if (success) OnChangeBatteryCurrentSuccessful();
@@ -241,56 +241,56 @@ namespace ReaderManagement
                 case RequestType.SetWriteTagToMemoryState:
                     // These cases take their args from the params array passed in, not from
                     // CurrentRequest, so the caller must supply them as the first parameter.
-                    TriggerEventInContext(SetWriteTagToMemoryStateReceived, parameters[0] as SetWriteTagToMemoryStateEventArgs);
+                    TriggerEventInContext(cs, parameters[0] as SetWriteTagToMemoryStateEventArgs);
                     break;
                 case RequestType.GetWriteTagToMemoryState:
-                    TriggerEventInGuiContext(GetWriteTagToMemoryStateReceived);
+                    TriggerEventInGuiContext(cu);
                     break;
                 case RequestType.ReadTagFromMemory:
-                    TriggerEventInContext(ReadTagFromMemoryReceived, parameters[0] as ReadTagFromMemoryEventArgs);
+                    TriggerEventInContext(cw, parameters[0] as ReadTagFromMemoryEventArgs);
                     break;
                 case RequestType.ReadAllTagsFromMemory:
-                    TriggerEventInContext(ReadAllTagsFromMemoryReceived, CurrentRequest.Parameters[0] as ReadAllTagsFromMemoryEventArgs);
+                    TriggerEventInContext(cy, CurrentRequest.Parameters[0] as ReadAllTagsFromMemoryEventArgs);
                     break;
                 case RequestType.ClearReaderMemory:
-                    TriggerEventInGuiContext(ClearReaderMemoryReceived);
+                    TriggerEventInGuiContext(da);
                     break;
                 case RequestType.GetReaderMemorySize:
-                    TriggerEventInGuiContext(GetReaderMemorySizeReceived);
+                    TriggerEventInGuiContext(dc);
                     break;
                 case RequestType.SetWriteTagToMemoryMode:
-                    TriggerEventInContext(SetWriteTagToMemoryModeReceived, parameters[0] as SetWriteTagToMemoryModeEventArgs);
+                    TriggerEventInContext(de, parameters[0] as SetWriteTagToMemoryModeEventArgs);
                     break;
                 case RequestType.GetWriteTagToMemoryMode:
-                    TriggerEventInGuiContext(GetWriteTagToMemoryModeReceived);
+                    TriggerEventInGuiContext(dg);
                     break;
                 case RequestType.SetWritePrepare:
-                    TriggerEventInContext(SetWritePrepareReceived, parameters[0] as SetWritePrepareEventArgs);
+                    TriggerEventInContext(di, parameters[0] as SetWritePrepareEventArgs);
                     break;
                 case RequestType.GetWritePrepare:
-                    TriggerEventInContext(GetWritePrepareReceived, CurrentRequest.Parameters[0] as GetWritePrepareEventArgs);
+                    TriggerEventInContext(dk, CurrentRequest.Parameters[0] as GetWritePrepareEventArgs);
                     break;
                 case RequestType.ClearWritePrepare:
-                    TriggerEventInContext(ClearWritePrepareReceived, CurrentRequest.Parameters[0] as ClearWritePrepareEventArgs);
+                    TriggerEventInContext(dm, CurrentRequest.Parameters[0] as ClearWritePrepareEventArgs);
                     break;
                 case RequestType.WritePrepare:
-                    TriggerEventInGuiContext(WritePrepareReceived);
+                    TriggerEventInGuiContext(dp);
                     break;
 
                 case RequestType.GetDeviceTime:
-                    TriggerEventInContext(GetDeviceTimeReceived, CurrentRequest.Parameters[0] as GetDeviceTimeEventArgs);
+                    TriggerEventInContext(dr, CurrentRequest.Parameters[0] as GetDeviceTimeEventArgs);
                     break;
                 case RequestType.SetDeviceTime:
-                    TriggerEventInContext(SetDeviceTimeReceived, CurrentRequest.Parameters[0] as SetDeviceTimeEventArgs);
+                    TriggerEventInContext(dt, CurrentRequest.Parameters[0] as SetDeviceTimeEventArgs);
                     break;
                 case RequestType.SetOptionFlag:
-                    TriggerEventInContext(SetOptionFlagReceived, CurrentRequest.Parameters[0] as SetOptionFlagEventArgs);
+                    TriggerEventInContext(dx, CurrentRequest.Parameters[0] as SetOptionFlagEventArgs);
                     break;
                 case RequestType.GetOptionFlag:
-                    TriggerEventInContext(GetOptionFlagReceived, CurrentRequest.Parameters[0] as GetOptionFlagEventArgs);
+                    TriggerEventInContext(dv, CurrentRequest.Parameters[0] as GetOptionFlagEventArgs);
                     break;
                 case RequestType.WriteDisplay:
-                    TriggerEventInContext(WriteDisplayReceived, CurrentRequest.Arguments as WriteDisplayEventArgs);
+                    TriggerEventInContext(cp, CurrentRequest.Arguments as WriteDisplayEventArgs);
                     break;
             }
         }

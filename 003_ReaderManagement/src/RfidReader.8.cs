@@ -26,7 +26,7 @@ namespace ReaderManagement
 
                 // Subscribers are only looked up when something is actually being posted, so the
                 // UI queue gets no work when nobody listens.
-                if (null != TagChanged)
+                if (null != tagChangedEvent)
                 {
                     // Post is asynchronous, so this method returns before any handler runs.
                     // Handlers run later on whatever thread guiSynchContext dispatches to, usually
@@ -37,7 +37,7 @@ namespace ReaderManagement
                     // the ones seen by the null check above. The same event args object is shared
                     // with the raiser, so changes made to it after posting are visible to the
                     // handlers.
-                    uiContext.Post(innerArgs => { TagChanged(this, e); }, e);
+                    uiContext.Post(innerArgs => { tagChangedEvent(this, e); }, e);
                 }
             }
 
@@ -73,12 +73,12 @@ namespace ReaderManagement
         {
             // This is the demo-mode counterpart of OnTagChanged. It skips both the demoModeLock
             // and the showTags filter, so demo-generated tag changes always reach subscribers.
-            if (null != TagChanged)
+            if (null != tagChangedEvent)
             {
                 SynchronizationContext uiContext = guiSynchContext;
                 // This raises the same TagChanged event, so subscribers cannot tell demo changes
                 // from real ones.
-                uiContext.Post(innerArgs => { TagChanged(this, e); }, e);
+                uiContext.Post(innerArgs => { tagChangedEvent(this, e); }, e);
             }
         }
 

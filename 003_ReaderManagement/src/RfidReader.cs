@@ -925,6 +925,8 @@ namespace ReaderManagement
                     }
                 }
                 IsoModes = newIsoModes;
+                // A reader that reports its ISO modes supports selecting them.
+                IsoselectEnabled = true;
             }
             else if (answer.Equals("OK"))
             {

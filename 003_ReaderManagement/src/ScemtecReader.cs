@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using FTD2XX_NET;
 using System.Threading;
-using ReaderManagement.DllImport;
 using System.Diagnostics;
 using System.Collections;
 using System.IO.Ports;

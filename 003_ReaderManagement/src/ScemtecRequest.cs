@@ -4,7 +4,7 @@ namespace ReaderManagement
 {
     public class ScemtecRequest
     {
-        public ScemtecRequest(object request, ScemtecRequestType requestType, object[] requestDetails)
+        public ScemtecRequest(object request, ScemtecRequestType requestType, params object[] requestDetails)
         {
             Request = request;
             RequestType = requestType;
