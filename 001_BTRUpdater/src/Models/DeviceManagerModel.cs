@@ -149,7 +149,7 @@ namespace BTRUpdater.Models
 
         private void DeviceManager_readerListChanged(object sender, ReaderListChangedEventArgs e)
         {
-            if (ReaderListAction.Add == e.action)
+            if (ReaderListAction.ReaderAdded == e.action)
             {
                 // A reader gone again by the time the event is handled is skipped.
                 RfidReader reader = (sender as Manager).GetReader(e.portName);
@@ -165,7 +165,7 @@ namespace BTRUpdater.Models
                 Devices.Add(reader.PortName, device);
                 Mediator.NotifyColleagues(MSG_DEVICE_ADDED, device);
             }
-            else if (ReaderListAction.Remove == e.action)
+            else if (ReaderListAction.ReaderRemoved == e.action)
             {
                 UpdateDeviceModelBase remDevice;
                 if (Devices.TryGetValue(e.portName, out remDevice))

@@ -107,7 +107,7 @@ namespace BTRUpdater.ViewModels
                 // message.
                 switch (success.Item2)
                 {
-                    case UpdateFirmwareListErrors.DownloadFailed:
+                    case UpdateFirmwareListErrors.DownloadError:
                         LogModel.Instance.AddMessage("LogMsgGetFirmwareListErrorDownload");
                         break;
                     case UpdateFirmwareListErrors.IsIdle:
