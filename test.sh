@@ -3,4 +3,5 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build BTRUpdater.slnx
+export PATH="$PWD/stubs/cmd:$PATH"
 dotnet test tests/Tests.csproj --no-build
