@@ -47,5 +47,80 @@ namespace Tests
             Assert.False(reader.IsAlive);
             Assert.Null(manager.GetReader(pty.Port));
         }
+    
+        [Fact]
+        public void R1_ReaderTypesFile_DefaultsWrittenCustomTypesReadBadFileRefused_ScanCompletes()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            Manager manager = new Manager(folder, false, false, false);
+            Assert.Contains(manager.GetReaderTypes(), t => t.SearchString == "galnerel");
+            Assert.Contains("GALNEREL GmbH - RFID HF OEM Module", File.ReadAllText(manager.ReaderTypesFilePath));
+
+            File.WriteAllText(manager.ReaderTypesFilePath, "<ReaderTypes><ReaderType Name=\"Lab\" SearchString=\"LAB READER\" AllowSoundPlay=\"True\" /><ReaderType SearchString=\"no name\" /></ReaderTypes>");
+            manager = new Manager(folder, false, false, false);
+            ReaderType lab = Assert.Single(manager.GetReaderTypes());
+            Assert.Equal(("Lab", "LAB READER", true, false), (lab.Name, lab.SearchString, lab.AllowSoundPlay, lab.AllowHfPowerSet));
+
+            File.WriteAllText(manager.ReaderTypesFilePath, "<ReaderTypes><ReaderType Name=");
+            Assert.False(manager.ReadReaderTypesFromFile());
+
+            ManualResetEventSlim completed = new ManualResetEventSlim();
+            manager.scanCompleted += (s, e) => completed.Set();
+            Assert.True(manager.ScanOnce());
+            Assert.True(completed.Wait(10000));
+        }
+
+        [Fact]
+        public void UniqueReaderMode_KeepsTheFirstReaderOnly()
+        {
+            using PtyPair first = new PtyPair(), second = new PtyPair();
+            Manager manager = new Manager(null, true);
+            manager.AddReader(Open(first.Port), "RFID HF Reader", false, false, false);
+            manager.AddReader(Open(second.Port), "RFID HF Reader", false, false, false);
+
+            Assert.Equal(1, manager.ReaderCount);
+            Assert.Null(manager.GetReader(second.Port));
+            manager.RemoveReader(null);
+        }
+
+        [Fact]
+        public void ErrorReply_RaisesTheFailureAndTheErrorMessage()
+        {
+            using SimulatedReader sim = new SimulatedReader();
+            string error = null;
+            sim.Reader.receivedErrorMessage += (s, e) => error = e.Msg;
+
+            SimulatedReader.Step(done => { sim.Reader.activateAntennaFailed += (s, e) => done(); sim.Reader.ActivateAntenna(9); });
+
+            SimulatedReader.Wait(() => error == "ERROR");
+            SimulatedReader.Step(done => { sim.Reader.activateAntennaSuccessful += (s, e) => done(); sim.Reader.ActivateAntenna(3); });
+        }
+
+        [Fact]
+        public void MalformedAndUnsolicitedLines_AreDroppedAndTheRequestStillEnds()
+        {
+            using SimulatedReader sim = new SimulatedReader();
+            using FileStream reader = new FileStream(sim.Pty.Other, FileMode.Open, FileAccess.Write);
+            bool updated = false;
+            sim.Reader.hfFieldStatusUpdateSuccessful += (s, e) => updated = true;
+            sim.Silence();
+
+            SimulatedReader.Step(done => { sim.Reader.inventoryScanComplete += (s, e) => done(); sim.Reader.InventoryScan(true);
+                reader.Write(Encoding.ASCII.GetBytes("+RF=x\r\n\n+SCAN:-UID=E004015000000009\r+UID=E004015000000001,RSSI=7/2\r\nOK\r\n")); reader.Flush(); });
+
+            Assert.False(updated);
+            Assert.Equal(7, sim.Reader.GetTag("E004015000000001").AntennaList[0].RssiValue1);
+            Assert.Equal(1, sim.Reader.TagCount);
+        }
+
+        [Fact]
+        public void UnansweredRequest_TimesOutAndFails()
+        {
+            using SimulatedReader sim = new SimulatedReader();
+            sim.Silence();
+
+            SimulatedReader.Step(done => { sim.Reader.getReaderInformationsFailed += (s, e) => done(); sim.Reader.UpdateReaderInformations(); }, 30000);
+
+        }
     }
 }

@@ -758,13 +758,12 @@ namespace ReaderManagement
                 return;
             }
             // The prefix "+PC_FUEL_CUR=" is 13 characters, so index 13 holds a possible minus sign
-            // and the digits start at 14; "+PC_FUEL_CUR=-250" gives -250, while the unsigned
-            // "+PC_FUEL_CUR=250" gives 50 because its first digit sits at index 13.
+            // or the first digit; "+PC_FUEL_CUR=-250" gives -250 and "+PC_FUEL_CUR=250" gives 250.
             if (answer.StartsWith("+PC_FUEL_CUR=") && answer.Length > 14)
             {
                 try
                 {
-                    var retVal = Convert.ToInt32(answer.Substring(14));
+                    var retVal = Convert.ToInt32(answer.Substring(answer[13] == '-' ? 14 : 13));
                     if (answer[13] == '-')
                     {
                         OnGetBatteryCurrentSuccessful(new IntegerEventArgs(-retVal));
@@ -943,7 +942,7 @@ namespace ReaderManagement
                             // After a successful select the first fixed command is queued at high
                             // priority so it goes out ahead of other pending requests.
                             AddRequestToQueue(
-                                new Request(@"AT+Transceive,00a4040000E325041592E5359532E444446303100" + "\r\n",
+                                new Request(@"AT+Transceive,00a404000E325041592E5359532E444446303100" + "\r\n",
                                     RequestType.EMVcoTest), RequestPriority.High);
                             waitForConfirmation = RequestType.None;
                             break;

@@ -1191,12 +1191,12 @@ namespace ReaderManagement
         private void ParseGetBatteryChargeStateAnswer(string line)
         {
             // Matches "+CHRG=" followed by two 0/1 digits separated by a slash. The first digit is
-            // at index 5 of the match and the second at index 8.
+            // at index 6 of the match and the second at index 8.
             Regex r = new Regex(@"\+CHRG=[01]/[01]");
             Match m = r.Match(line);
             if (m.Success)
             {
-                (CurrentRequest.Parameters[0] as GetBatteryChargeStateEventArgs).ChargingEnabled = m.Value[5] == '0' ? false : true;
+                (CurrentRequest.Parameters[0] as GetBatteryChargeStateEventArgs).ChargingEnabled = m.Value[6] == '0' ? false : true;
                 (CurrentRequest.Parameters[0] as GetBatteryChargeStateEventArgs).IsCharging = m.Value[8] == '0' ? false : true;
             }
 
