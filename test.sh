@@ -3,8 +3,12 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build BTRUpdater.slnx
-export PATH="$PWD/stubs/cmd:$PATH"
+stubs/native/build.sh
+export PATH="$PWD/stubs/cmd:$PATH" LD_LIBRARY_PATH="$PWD/stubs/native/bin"
 dotnet test tests/Tests.csproj --no-build
+# BTRUpdater's models and the port scan under Mono (see tests/Mono)
+(cd tests/Mono/bin/Debug/net48 && LD_PRELOAD="$LD_LIBRARY_PATH/libptyshim.so" \
+    mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" MonoTests.dll)
 # the ReaderManagement example against the reader simulator
 folder=$(mktemp -d)
 stubs/ReaderSimulator/start.sh "$folder" > /dev/null &

@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using ReaderManagement;
+using Xunit;
+
+namespace Tests
+{
+    // HIDReader against the native hid.dll/setupapi.dll stand-in (stubs/native), which holds one reader.
+    [Collection("hid")]
+    public class HidReaderTests
+    {
+        [Fact]
+        public void R21_HidReader_Registers_Serial_Reset_CdcMode()
+        {
+            HIDReader reader = Assert.Single(HIDReader.ScanForReader());
+            Assert.Equal("GALNEREL RFID Reader S/N: 20240815 FW-Version: 2.07", reader.ToString());
+
+            Assert.True(reader.SetConfigRegister(5, 0x2A));
+            Assert.Equal(0x2A, reader.GetConfigRegister(5));
+            Assert.True(reader.ResetDevice());
+
+            List<string> errors = new List<string>();
+            reader.receivedErrorMessage += (s, e) => errors.Add(e.Msg);
+            Assert.False(reader.SetConfigRegister(0x90, 1));
+            Assert.Equal(new[] { "Illegal access" }, errors);
+
+            Assert.True(reader.SetIntoCDCMode());
+            Assert.Equal(0, reader.GetConfigRegister(0) & 0x40);
+            Assert.Empty(HIDReader.ScanForReader());
+            Assert.True(reader.SetConfigRegister(0, 0x40));
+        }
+    }
+}
