@@ -57,17 +57,24 @@ namespace MonoTests
 
         public PortScanTests()
         {
+            (socat, simulator) = Start("COM7", "ReaderSimulator", "", "tag=E004015000000001,8,4,TAG");
+        }
+
+        // A stand-in on a pty that the port scan finds under the name given.
+        static (Process, Process) Start(string com, string stub, string mode, string state)
+        {
             string folder = Path.Combine(Path.GetTempPath(), "btr-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "state.txt"), "tag=E004015000000001,8,4,TAG\n");
-            socat = Process.Start("socat", $"pty,raw,echo=0,link={folder}/port pty,raw,echo=0,link={folder}/reader");
-            Wait.For(() => File.Exists(Path.Combine(folder, "reader")), 5000);
-            simulator = Process.Start(new ProcessStartInfo("dotnet", $"{Root}/stubs/ReaderSimulator/bin/Debug/net10.0/ReaderSimulator.dll {folder}/reader {folder}/state.txt") { UseShellExecute = false, RedirectStandardOutput = true });
+            File.WriteAllText(Path.Combine(folder, "state.txt"), state + "\n");
+            Process socat = Process.Start("socat", $"pty,raw,echo=0,link={folder}/port pty,raw,echo=0,link={folder}/device");
+            Wait.For(() => File.Exists(Path.Combine(folder, "device")), 5000);
+            Process simulator = Process.Start(new ProcessStartInfo("dotnet", $"{Root}/stubs/{stub}/bin/Debug/net10.0/{stub}.dll {mode}{folder}/device {folder}/state.txt") { UseShellExecute = false, RedirectStandardOutput = true });
             simulator.StandardOutput.ReadLine();
             Process readlink = Process.Start(new ProcessStartInfo("readlink", $"-f {folder}/port") { UseShellExecute = false, RedirectStandardOutput = true });
             string pty = readlink.StandardOutput.ReadLine();
-            Link("/dev/ttyUSBCOM7", pty);
-            Link("COM7", pty);
+            Link("/dev/ttyUSB" + com, pty);
+            Link(com, pty);
+            return (socat, simulator);
         }
 
         static void Link(string link, string target)
@@ -82,6 +89,31 @@ namespace MonoTests
             File.Delete("COM7");
             simulator.Kill();
             socat.Kill();
+        }
+
+        [Fact]
+        public void R20_LfScanFindsTheLfReaderOnCOM8()
+        {
+            (Process socat, Process simulator) = Start("COM8", "SerialDevices", "lf ", "temperature=20\nhumidity=30");
+            try
+            {
+                LFManager lf = new Manager(null, false, false, false).LF;
+                List<LFReaderListChangedEventArgs> added = new List<LFReaderListChangedEventArgs>();
+                lf.LFreaderListChanged += (s, e) => added.Add(e);
+
+                Assert.True(lf.ScanOnce());
+
+                Wait.For(() => added.Count == 1);
+                Assert.Equal("COM8", lf.GetReader("COM8").PortName);
+                lf.RemoveReader(null);
+            }
+            finally
+            {
+                File.Delete("/dev/ttyUSBCOM8");
+                File.Delete("COM8");
+                simulator.Kill();
+                socat.Kill();
+            }
         }
 
         [Fact]

@@ -49,6 +49,7 @@ namespace ReaderManagement.Devices.DRV8811EVM {
         /// </summary>
         public DRV8811(SerialPort sp, SynchronizationContext context, string applicationPath, bool setConfigOnStartup) {
             SerialPort = sp;
+            SerialPort.DataReceived += SerialPort_DataReceived;
             synchContext = context;
             waitHandle = new ManualResetEvent(false);
             new Thread(new ParameterizedThreadStart(SendRequest)) {
@@ -1223,19 +1224,20 @@ namespace ReaderManagement.Devices.DRV8811EVM {
                     }
                 }
 
-                // The 100 ms sleep happens while holding awaitResponseLock. The receive handler
-                // blocks until it ends, so it never parses against a request whose write has not
-                // finished.
+                // The write happens while holding awaitResponseLock, so the receive handler never
+                // parses against a request whose write has not finished. The 100 ms sleep comes
+                // after the lock is released, so the reply is parsed while this is still the current
+                // request.
                 lock (awaitResponseLock) {
                     try {
                         SerialPort.Write(currentRequest.Content, 0, currentRequest.Content.Length);
                         AwaitResponse = true;
-                        Thread.Sleep(100); // sleep a bit to allow the device to process function and send back for receive
                     } catch {
                         AwaitResponse = false;
                         continue;
                     }
                 }
+                Thread.Sleep(100); // sleep a bit to allow the device to process function and send back for receive
             }
         }
 
@@ -1263,8 +1265,9 @@ namespace ReaderManagement.Devices.DRV8811EVM {
 
                     lock (awaitResponseLock) {
                         // Bytes that arrive while no request is outstanding, such as the handshake
-                        // reply, are thrown away.
-                        if (!AwaitResponse) {
+                        // reply, are thrown away; so are bytes that arrive while the sender is
+                        // between two requests.
+                        if (!AwaitResponse || currentRequest == null) {
                             lock (receivedData) {
                                 receivedData.Clear();
                             }
