@@ -947,8 +947,8 @@ namespace ReaderManagement
         {
             Console.WriteLine("DESTR. : " + args.sControlUnit);
 
-            // Is it a reader ?
-            Regex re = new Regex(@"^P\d+$");
+            // Is it a reader ? (readers are added under "RR<n>")
+            Regex re = new Regex(@"^RR\d+$");
             Match m = re.Match(args.sControlUnit);
             if (m.Success)
             {
