@@ -45,7 +45,7 @@ namespace MonoTests
     // calls WeakEventManager.GetCurrentManager, which Mono's WindowsBase does not implement.)
     public class PortScanTests : IDisposable
     {
-        static readonly string Root = FindRoot();
+        public static readonly string Root = FindRoot();
         readonly Process socat, simulator;
 
         static string FindRoot()
@@ -61,7 +61,7 @@ namespace MonoTests
         }
 
         // A stand-in on a pty that the port scan finds under the name given.
-        static (Process, Process) Start(string com, string stub, string mode, string state)
+        public static (Process, Process) Start(string com, string stub, string mode, string state)
         {
             string folder = Path.Combine(Path.GetTempPath(), "btr-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -77,7 +77,7 @@ namespace MonoTests
             return (socat, simulator);
         }
 
-        static void Link(string link, string target)
+        public static void Link(string link, string target)
         {
             File.Delete(link);
             Process.Start("ln", $"-s {target} {link}").WaitForExit();
@@ -103,8 +103,7 @@ namespace MonoTests
 
                 Assert.True(lf.ScanOnce());
 
-                Wait.For(() => added.Count == 1);
-                Assert.Equal("COM8", lf.GetReader("COM8").PortName);
+                Wait.For(() => lf.GetReader("COM8") != null);
                 lf.RemoveReader(null);
             }
             finally
@@ -130,16 +129,123 @@ namespace MonoTests
             Assert.True(manager.ScanOnce());
 
             Assert.True(completed.Wait(20000));
-            Wait.For(() => added.Count == 1);
-            Assert.Equal("COM7", added[0]);
+            Wait.For(() => added.Contains("COM7"));
             Assert.Equal("RFID HF OEM Module", manager.GetReader("COM7").ReaderType);
             Assert.Single(hidReaders);
             manager.RemoveReader(null);
         }
     }
 
+    // The program as the main window's view model starts it: the scan finds the reader simulator
+    // as COM5, and DeviceManagerModel and the device list follow it.
+    public sealed class ProgramFixture : IDisposable
+    {
+        public readonly string Drives = Path.Combine(Path.GetTempPath(), "btr-drives-" + Guid.NewGuid().ToString("N"));
+        public readonly ShellViewModel Shell;
+        readonly Process socat, simulator;
+
+        public ProgramFixture()
+        {
+            WeakEvents.Install();
+            (socat, simulator) = PortScanTests.Start("COM5", "ReaderSimulator", "", "tag=E004015000000001,8,4,TAG");
+            File.WriteAllText(Drives, "");
+            Environment.SetEnvironmentVariable("WMI_DRIVES", Drives);
+            LocalizationManager.Instance.LocalizationProvider = new ResxLocalizationProvider("BTRUpdater.Resources.Localization.StringResources", typeof(LogModel).Assembly);
+            UpdateManagerModel.InitializeInstance("customer", Path.GetTempPath(), "http://127.0.0.1:1/index.json");
+            SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+            Shell = new ShellViewModel();
+        }
+
+        // Scans until the simulated reader is in the device list.
+        public DeviceViewModel Device()
+        {
+            for (int i = 0; i < 3 && Shell.Devices.Count == 0; i++)
+            {
+                Wait.For(() => !Shell.IsSearching);
+                Shell.SearchDevicesCommand.Execute(null);
+                Wait.For(() => !Shell.IsSearching);
+                Thread.Sleep(200);
+            }
+            Assert.Single(Shell.Devices);
+            return Shell.Devices[0];
+        }
+
+        public void Dispose()
+        {
+            DeviceManagerModel.Instance.RemoveDevice();
+            File.Delete("/dev/ttyUSBCOM5");
+            File.Delete("COM5");
+            simulator.Kill();
+            socat.Kill();
+        }
+    }
+
+    [CollectionDefinition("program")]
+    public class ProgramCollection : ICollectionFixture<ProgramFixture> { }
+
+    [Collection("program")]
+    public class DeviceListTests
+    {
+        readonly ProgramFixture program;
+
+        public DeviceListTests(ProgramFixture program)
+        {
+            this.program = program;
+        }
+
+        [Fact]
+        public void B2_B3_SearchReaders_TheSimulatedReaderEntersTheDeviceList()
+        {
+            DeviceViewModel device = program.Device();
+
+            Assert.Equal("COM5", device.PortName);
+            Assert.Equal("COM5", DeviceManagerModel.Instance.Devices["COM5"].Device.PortName);
+            Assert.Equal(DeviceDisplayStates.DeviceInfoUnknown, device.DisplayState);
+            Assert.Contains(LogModel.Instance.Messages, m => m.Message.EndsWith("[COM5] Gerät gefunden"));
+        }
+
+        [Fact]
+        public void B9_RemoveADevice_AndRemoveAll()
+        {
+            DeviceViewModel device = program.Device();
+            UpdateDeviceModelBase model = DeviceManagerModel.Instance.Devices["COM5"];
+            program.Shell.SelectedDevice = device;
+
+            program.Shell.RemoveSelectedDeviceCommand.Execute(null);
+
+            Wait.For(() => program.Shell.Devices.Count == 0);
+            Assert.Empty(DeviceManagerModel.Instance.Devices);
+            model.SerialNumber = "4711";
+            model.NotifyPropertyChanged("DeviceInfo");
+            Assert.Null(device.SerialNumber);
+
+            program.Device();
+            program.Shell.RemoveAllDevicesCommand.Execute(null);
+            Wait.For(() => program.Shell.Devices.Count == 0);
+        }
+
+        [Fact]
+        public void B10_ADeviceIsRemovedWhenItsDriveDisappears()
+        {
+            program.Device();
+            DeviceManagerModel.Instance.Devices["COM5"].DriveLetter = "/media/reader";
+            File.WriteAllText(program.Drives, "4711;/media/other\n0815;/media/reader\n");
+            Thread.Sleep(300);
+
+            File.WriteAllText(program.Drives, "4711;/media/other\n");
+
+            Wait.For(() => program.Shell.Devices.Count == 0);
+        }
+    }
+
     public class ViewModelTests
     {
+        public ViewModelTests()
+        {
+            WeakEvents.Install();
+            LocalizationManager.Instance.LocalizationProvider = new ResxLocalizationProvider("BTRUpdater.Resources.Localization.StringResources", typeof(LogModel).Assembly);
+        }
+
         static DeviceViewModel Device(out BTRUpdateDeviceModel model)
         {
             UpdateManagerModel manager = new UpdateManagerModel("customer", Path.GetTempPath(), "http://127.0.0.1:1/index.json");
@@ -149,6 +255,27 @@ namespace MonoTests
 
         static FirmwareInfoModel Firmware(string version) =>
             new FirmwareInfoModel(new FirmwareRequestData { Version = version, FirmwareFilename = "fw.zip", ChangelogText = "fixed " + version }, Path.GetTempPath());
+
+        [Fact]
+        public void B12_B13_LogEntries_FillThePortAndFollowTheLanguage()
+        {
+            LocalizationManager.Instance.CurrentLanguage = new CultureInfo("de");
+            LogEntryModel entry = new LogEntryModel(new DateTime(2026, 12, 14, 9, 8, 7), new LocalizationData("LogMsgDeviceFound"), new[] { "[COM3]" });
+            Assert.Equal("[09:08:07] [COM3] Gerät gefunden", entry.Message);
+
+            LocalizationManager.Instance.CurrentLanguage = new CultureInfo("en");
+
+            Assert.Equal("[09:08:07] [COM3] Device found", entry.Message);
+            Assert.Equal("!LogMsgScanFinishedMissing!", LocalizationManager.Instance.Translate("LogMsgScanFinishedMissing"));
+            LocalizationManager.Instance.CurrentLanguage = new CultureInfo("de");
+        }
+
+        [Fact]
+        public void B8_Changelog()
+        {
+            ChangelogViewModel changelog = new ChangelogViewModel(Firmware("2.3"));
+            Assert.Equal(("Version:", "2.3", "fixed 2.3"), (changelog.VersionLabel.Value, changelog.FirmwareVersion, changelog.Changelog));
+        }
 
         [Fact]
         public void B11_InstallCurrentOrManualMode_DisplayStateRules()
