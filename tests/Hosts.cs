@@ -3,9 +3,20 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Threading;
 
 namespace Tests
 {
+    static class ThreadPoolSetup
+    {
+        // The tests block pool threads while they wait for answers, and the serial ports raise
+        // DataReceived on pool threads: enough threads keep those events on time (the DRV8811
+        // board takes only replies that are parsed within 100 ms).
+        [ModuleInitializer]
+        internal static void Init() => ThreadPool.SetMinThreads(64, 64);
+    }
+
     // Starts the stand-ins from stubs/ that the tests talk to, on 127.0.0.1 and on ptys of their own.
     public static class Hosts
     {

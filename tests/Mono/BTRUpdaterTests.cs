@@ -23,6 +23,9 @@ namespace MonoTests
 {
     static class Wait
     {
+        // The tests block pool threads while they wait; the program's events run on pool threads.
+        static Wait() => ThreadPool.SetMinThreads(64, 64);
+
         public static void For(Func<bool> condition, int timeout = 20000)
         {
             for (int i = 0; i < timeout / 50 && !condition(); i++) Thread.Sleep(50);
