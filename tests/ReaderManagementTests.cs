@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Ports;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using ReaderManagement;
@@ -48,6 +49,28 @@ namespace Tests
             Assert.Null(manager.GetReader(pty.Port));
         }
     
+        [Fact]
+        public void R2_TestReader_HoldsGeneratedTagsAndAnswersScanModeItself()
+        {
+            Manager manager = new Manager(null, false, false, false);
+            BlockingCollection<ReaderListChangedEventArgs> changes = new BlockingCollection<ReaderListChangedEventArgs>();
+            manager.readerListChanged += (s, e) => changes.Add(e);
+
+            manager.AddTestReader("Test reader", true, true, 2, 1, false);
+
+            Assert.True(changes.TryTake(out ReaderListChangedEventArgs added, 5000));
+            RfidReader reader = manager.GetReader(added.portName);
+            Assert.True(reader.IsTestReader);
+            Assert.Equal(2, reader.AntennaeCount);
+            RfidTag tag = Assert.Single(reader.GetTagList());
+            Assert.Equal(new[] { 1, 2 }, tag.AntennaList.Select(a => a.AntennaNumber).OrderBy(a => a));
+            SimulatedReader.Step(done => { reader.changeScanModeSuccessful += (s, e) => done(); reader.ChangeScanMode(false, false, false, false, false, false, false); });
+            Assert.Equal(0, reader.ScanModeStatus);
+
+            manager.RemoveReader(added.portName);
+            Assert.Equal(0, manager.ReaderCount);
+        }
+
         [Fact]
         public void R1_ReaderTypesFile_DefaultsWrittenCustomTypesReadBadFileRefused_ScanCompletes()
         {
