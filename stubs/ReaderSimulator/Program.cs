@@ -520,7 +520,6 @@ class Simulator
         else if ((m = Regex.Match(command, @"^AT\+WriteDisplay=(.*)$")).Success)
         {
             display = m.Groups[1].Value;
-            settings["display"] = display;
             Send(display.Length <= 32 ? "OK" : "ERROR=too long");
         }
         else if ((m = Regex.Match(command, @"^AT\+flash-update!(\d+)$")).Success)
