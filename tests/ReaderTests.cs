@@ -276,6 +276,10 @@ namespace Tests
             Step(done => { Reader.changeBatteryChargeStateSuccessful += (s, e) => done(); Reader.ChangeBatteryChargeState(false); });
             Step(done => { Reader.getBatteryChargeStateSuccessful += (s, e) => { charge = e; done(); }; Reader.GetBatteryChargeState(); });
             Assert.False(charge.ChargingEnabled);
+            // with charging off the reader draws no current: a one-digit value
+            Step(done => { Reader.changeBatteryCurrentSuccessful += (s, e) => done(); Reader.ChangeBatteryCurrent(RfidReader.BatteryCurrent.mA0500); });
+            Step(done => { Reader.getBatteryCurrentSuccessful += (s, e) => { current = e.Value; done(); }; Reader.GetBatteryCurrent(); });
+            Assert.Equal(0, current);
         }
 
         [Fact]
@@ -340,9 +344,9 @@ namespace Tests
             Assert.Equal("1", answer);
             Step(done => { Reader.writeSelectedTagMemoryFailed += (s, e) => done(); Reader.WriteTagMemory(SimulatedReader.Tag2, 4, "LOCK"); });
 
-            Step(done => { Reader.WriteNdefSuccessful += (s, e) => done(); Reader.WriteNdef(SimulatedReader.Tag1, RfidReader.NdefType.URL, "example.org"); });
-            Step(done => { Reader.readSelectedTagMemorySuccessful += (s, e) => { answer = e.MemoryString; done(); }; Reader.ReadTagMemory(SimulatedReader.Tag1, 2, 15); });
-            Assert.Equal("URL:example.org", answer);
+            Step(done => { Reader.WriteNdefSuccessful += (s, e) => done(); Reader.WriteNdef(SimulatedReader.Tag1, RfidReader.NdefType.MIME, "hello", "text/plain"); });
+            Step(done => { Reader.readSelectedTagMemorySuccessful += (s, e) => { answer = e.MemoryString; done(); }; Reader.ReadTagMemory(SimulatedReader.Tag1, 2, 21); });
+            Assert.Equal("MIME:text/plain\nhello", answer);
 
             byte[] response = null;
             Step(done => { Reader.selectIso14443ASuccessful += (s, e) => done(); Reader.SelectISO14443A(); });

@@ -34,22 +34,32 @@ namespace Tests
 
     // The update stand-ins: server, WMI drives file and cmd.exe (on PATH through test.sh).
     // ReportModel is one per process, so every report of these tests goes to this server.
-    [Collection("update")]
-    public class UpdateTests : IDisposable
+    // The server is stopped when these tests end.
+    public sealed class UpdateHosts : IDisposable
     {
-        static readonly UpdateServer server = new UpdateServer();
-        static readonly string drivesFile = Path.Combine(server.Folder, "drives.txt");
+        public readonly UpdateServer Server = new UpdateServer();
+
+        public UpdateHosts()
+        {
+            Environment.SetEnvironmentVariable("WMI_DRIVES", Path.Combine(Server.Folder, "drives.txt"));
+            UpdateManagerModel.InitializeInstance("customer", Path.GetTempPath(), Server.Url + "index.json", 5000, Server.Url + "report", true);
+        }
+
+        public void Dispose() => Server.Dispose();
+    }
+
+    [Collection("update")]
+    public class UpdateTests : IDisposable, IClassFixture<UpdateHosts>
+    {
+        readonly UpdateServer server;
+        readonly string drivesFile;
         readonly string drive = Directory.CreateTempSubdirectory().FullName;
         readonly string downloads = Directory.CreateTempSubdirectory().FullName;
 
-        static UpdateTests()
+        public UpdateTests(UpdateHosts hosts)
         {
-            Environment.SetEnvironmentVariable("WMI_DRIVES", drivesFile);
-            UpdateManagerModel.InitializeInstance("customer", Path.GetTempPath(), server.Url + "index.json", 5000, server.Url + "report", true);
-        }
-
-        public UpdateTests()
-        {
+            server = hosts.Server;
+            drivesFile = Path.Combine(server.Folder, "drives.txt");
             File.WriteAllText(drivesFile, "0815;/nowhere\n4711;" + drive + "\n");
         }
 

@@ -155,6 +155,7 @@ namespace ReaderManagement
                                 {
                                 }
                                 // The port is closed before the reader opens it itself.
+                                newReaderCount++;
                                 AddReader(sp.PortName, readerType);
 
                                 ScanFinished(sp.PortName);

@@ -759,7 +759,7 @@ namespace ReaderManagement
             }
             // The prefix "+PC_FUEL_CUR=" is 13 characters, so index 13 holds a possible minus sign
             // or the first digit; "+PC_FUEL_CUR=-250" gives -250 and "+PC_FUEL_CUR=250" gives 250.
-            if (answer.StartsWith("+PC_FUEL_CUR=") && answer.Length > 14)
+            if (answer.StartsWith("+PC_FUEL_CUR=") && answer.Length > 13)
             {
                 try
                 {

@@ -42,7 +42,7 @@ class Simulator
     bool chargingEnabled = true, optionFlag, memWrite;
     int memMode = 1;
     string signingKey, display = "", prepared;
-    int preparedIndex, exchanges;
+    int preparedIndex, exchanges, last;
     List<string> storedTags = new List<string>();
     TimeSpan clockOffset = TimeSpan.Zero;
 
@@ -109,16 +109,18 @@ class Simulator
     {
         int b = port.ReadByte();
         if (b < 0) throw new EndOfStreamException();
-        return b;
+        return last = b;
     }
 
     string ReadLine()
     {
         StringBuilder line = new StringBuilder();
-        int b;
+        int b, previous = last;
         while ((b = ReadByte()) != '\r')
         {
-            if (b != '\n') line.Append((char)b);
+            // only the \n of a "\r\n" line end is dropped; one inside a line (an NDEF MIME record's) stays
+            if (b != '\n' || previous != '\r') line.Append((char)b);
+            previous = b;
         }
         return line.ToString();
     }

@@ -101,12 +101,14 @@ namespace MonoTests
             try
             {
                 LFManager lf = new Manager(null, false, false, false).LF;
-                List<LFReaderListChangedEventArgs> added = new List<LFReaderListChangedEventArgs>();
-                lf.LFreaderListChanged += (s, e) => added.Add(e);
+                ScanCompletedEventArgs completed = null;
+                lf.scanCompleted += (s, e) => completed = e;
 
                 Assert.True(lf.ScanOnce());
 
-                Wait.For(() => lf.GetReader("COM8") != null);
+                Wait.For(() => completed != null);
+                Assert.NotNull(lf.GetReader("COM8"));
+                Assert.Equal(1, completed.ReaderCount);
                 lf.RemoveReader(null);
             }
             finally
