@@ -2,7 +2,11 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using BTRUpdater.Localization;
@@ -143,20 +147,31 @@ namespace MonoTests
 
     // The program as the main window's view model starts it: the scan finds the reader simulator
     // as COM5, and DeviceManagerModel and the device list follow it.
+    // The update server from stubs/ serves Server's files and keeps the reports in Server/reports.txt.
     public sealed class ProgramFixture : IDisposable
     {
         public readonly string Drives = Path.Combine(Path.GetTempPath(), "btr-drives-" + Guid.NewGuid().ToString("N"));
+        public readonly string Server = Path.Combine(Path.GetTempPath(), "btr-server-" + Guid.NewGuid().ToString("N"));
+        public readonly string Url;
         public readonly ShellViewModel Shell;
-        readonly Process socat, simulator;
+        readonly Process socat, simulator, server;
 
         public ProgramFixture()
         {
             WeakEvents.Install();
-            (socat, simulator) = PortScanTests.Start("COM5", "ReaderSimulator", "", "tag=E004015000000001,8,4,TAG");
+            SerialEvents.Install();
+            (socat, simulator) = PortScanTests.Start("COM5", "ReaderSimulator", "", "serial=20261214\nfirmware=1.0\nbuild=12\ndate=Dec 14 2026\ntag=E004015000000001,8,4,TAG");
             File.WriteAllText(Drives, "");
             Environment.SetEnvironmentVariable("WMI_DRIVES", Drives);
+            Directory.CreateDirectory(Server);
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            Url = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/";
+            free.Stop();
+            server = Process.Start(new ProcessStartInfo("dotnet", $"{PortScanTests.Root}/stubs/UpdateServer/bin/Debug/net10.0/UpdateServer.dll {new Uri(Url).Port} {Server} {Server}/reports.txt") { UseShellExecute = false, RedirectStandardOutput = true });
+            server.StandardOutput.ReadLine();
             LocalizationManager.Instance.LocalizationProvider = new ResxLocalizationProvider("BTRUpdater.Resources.Localization.StringResources", typeof(LogModel).Assembly);
-            UpdateManagerModel.InitializeInstance("customer", Path.GetTempPath(), "http://127.0.0.1:1/index.json");
+            UpdateManagerModel.InitializeInstance("customer", Directory.CreateDirectory(Server + "-downloads").FullName, Url + "index.json", 10000, Url + "report", true);
             SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
             Shell = new ShellViewModel();
         }
@@ -182,6 +197,7 @@ namespace MonoTests
             File.Delete("COM5");
             simulator.Kill();
             socat.Kill();
+            server.Kill();
         }
     }
 
@@ -240,6 +256,78 @@ namespace MonoTests
             File.WriteAllText(program.Drives, "4711;/media/other\n");
 
             Wait.For(() => program.Shell.Devices.Count == 0);
+        }
+    }
+
+    // The program's device chain: DeviceViewModel, BTRUpdateDeviceModel, BTRDeviceModel and its
+    // request wrappers, RfidReader and the reader simulator (its replies through SerialEvents).
+    [Collection("program")]
+    public class DeviceTests
+    {
+        readonly ProgramFixture program;
+        readonly string drive = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "btr-drive-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        public DeviceTests(ProgramFixture program)
+        {
+            this.program = program;
+            File.WriteAllText(program.Drives, "0815;/media/other\n20261214;" + drive + "\n");
+        }
+
+        DeviceViewModel DeviceWithInformation()
+        {
+            DeviceViewModel device = program.Device();
+            device.GetDeviceInformationCommand.Execute(null);
+            Wait.For(() => device.DeviceState == DeviceUpdateStates.ReadyToUpdate);
+            return device;
+        }
+
+        static bool Logged(string message) => LogModel.Instance.Messages.ToList().Any(m => m.Message.EndsWith(message));
+
+        [Fact]
+        public void B4_GetDeviceInformation_FromTheReaderAndTheDriveFromWmi()
+        {
+            DeviceViewModel device = DeviceWithInformation();
+
+            Assert.Equal(("20261214", "1.0", "12", "Dec 14 2026", drive), (device.SerialNumber, device.FirmwareVersion, device.FirmwareBuild, device.FirmwareDate, device.DriveLetter));
+            Assert.True(Logged("[COM5] Geräteinformationen gelesen"));
+        }
+
+        [Fact]
+        public async Task B5_B6_B7_B14_InstallCurrentFirmware_AndASelectedOneWithAWrongHash()
+        {
+            byte[] zip;
+            using (MemoryStream stream = new MemoryStream())
+            {
+                using (ZipArchive archive = new ZipArchive(stream, ZipArchiveMode.Create, true))
+                using (StreamWriter writer = new StreamWriter(archive.CreateEntry("update.bat").Open()))
+                    writer.Write("echo %1 > \"%1/drive.txt\"\r\n");
+                zip = stream.ToArray();
+            }
+            File.WriteAllBytes(Path.Combine(program.Server, "fw20.zip"), zip);
+            string hash = BitConverter.ToString(MD5.Create().ComputeHash(zip)).Replace("-", "").ToLower();
+            File.WriteAllText(Path.Combine(program.Server, "index.json"),
+                $"[{{\"Version\":\"2.0\",\"FirmwareFilename\":\"fw20.zip\",\"FirmwareHash\":\"{hash}\",\"FirmwareDownload\":\"{program.Url}fw20.zip\",\"Recommended\":\"true\"}}," +
+                $"{{\"Version\":\"1.9\",\"FirmwareFilename\":\"fw19.zip\",\"FirmwareHash\":\"0000\",\"FirmwareDownload\":\"{program.Url}fw20.zip\"}}]");
+            Assert.True((await UpdateManagerModel.Instance.UpdateFirmwareList()).Item1);
+            DeviceViewModel device = DeviceWithInformation();
+            Assert.Equal(DeviceDisplayStates.UpdateAvailable, device.DisplayState);
+
+            device.ApplyCurrentFirmwareCommand.Execute(null);
+
+            Wait.For(() => Logged("[COM5] Aktualisierung erfolgreich"));
+            Assert.Equal(DeviceDisplayStates.UpdateSuccessful, device.DisplayState);
+            Assert.Equal(drive, File.ReadAllText(Path.Combine(drive, "drive.txt")).Trim());
+            Assert.True(Logged("[COM5] Gerät neu gestartet"));
+            string report = File.ReadAllLines(Path.Combine(program.Server, "reports.txt")).Last();
+            Assert.Contains("SerialNumber=20261214", report);
+            Assert.Contains("FirmwareVersionNew=2.0", report);
+            Assert.Contains("Status=True", report);
+
+            device.SelectedFirmware = device.FirmwareList.Single(f => f.FirmwareVersion == "1.9");
+            device.ApplySelectedFirmwareCommand.Execute(null);
+
+            Wait.For(() => device.DisplayState == DeviceDisplayStates.DownloadFailed);
+            Wait.For(() => File.ReadAllLines(Path.Combine(program.Server, "reports.txt")).Last().Contains("ErrorType=DownloadFailed"));
         }
     }
 
