@@ -13,15 +13,10 @@ namespace MonoTests
     {
         static readonly MethodInfo onDataReceived = AccessTools.Method(typeof(SerialPort), "OnDataReceived", new[] { typeof(SerialDataReceivedEventArgs) });
         static readonly ConstructorInfo eventArgs = AccessTools.Constructor(typeof(SerialDataReceivedEventArgs), new[] { typeof(SerialData) });
-        static bool installed;
 
+        // Once, from ProgramFixture.
         public static void Install()
         {
-            lock (onDataReceived)
-            {
-                if (installed) return;
-                installed = true;
-            }
             new Harmony("tests.serialevents").Patch(AccessTools.Method(typeof(SerialPort), "Open"), postfix: new HarmonyMethod(typeof(SerialEvents), nameof(Open)));
         }
 
