@@ -37,7 +37,8 @@ namespace Tests
                 Entry("2.2", "c.zip", fw, true),
                 Entry("2.x", "d.zip", fw, true),
                 Entry("3.0", "", fw, true),
-                "{\"Version\":\"4.0\",\"FirmwareFilename\":\"e.zip\",\"FirmwareDownload\":\"x\"}") + "]");
+                "{\"Version\":\"4.0\",\"FirmwareFilename\":\"e.zip\",\"FirmwareDownload\":\"x\"}",
+                "{\"Version\":\"4.1\",\"FirmwareHash\":\"00\",\"FirmwareDownload\":\"x\"}") + "]");
 
             Tuple<bool, UpdateFirmwareListErrors> result = await manager.UpdateFirmwareList();
 

@@ -143,6 +143,16 @@ namespace Tests
         }
 
         [Fact]
+        public async Task G3_ApplyUpdate_ReadsBothPipesOfUpdateBat_AndEndsItAtTheTimeLimit()
+        {
+            BTRUpdateDeviceModel device = await Device(new ReaderDouble(), "head -c 200000 /dev/zero >&2\r\n");
+            Assert.Equal(UpdateErrors.None, (await device.ApplyAvailableUpdateAsync().WaitAsync(TimeSpan.FromSeconds(20))).Item2);
+
+            device = await Device(new ReaderDouble(), "sleep 30\r\n");
+            Assert.Equal(UpdateErrors.NotSpecified, (await device.ApplyAvailableUpdateAsync().WaitAsync(TimeSpan.FromSeconds(20))).Item2);
+        }
+
+        [Fact]
         public void G5_DriveOfAReaderBySerialNumber()
         {
             Assert.True(DiskDriveModel.GetAssociatedDrive(DiskDriveModel.GetDiskDrives(), "4711", out DiskDriveModel disk));

@@ -87,9 +87,9 @@ namespace GarriRio.Models
 
         private static string CombineInFolder(string folderPath, string fileName)
         {
-            string combined = Path.Combine(folderPath, fileName);
             try
             {
+                string combined = Path.Combine(folderPath, fileName);
                 string baseFull = Path.GetFullPath(folderPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 string full = Path.GetFullPath(combined);
                 return full.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase) ? combined : null;

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Reflection;
 using GarriRio.Models;
 using System.IO.Compression;
+using System.Threading.Tasks;
 
 namespace GarriRio.Tools
 {
@@ -22,13 +23,17 @@ namespace GarriRio.Tools
             StartInfo.UseShellExecute = false;
             StartInfo.FileName = "xcopy";
             StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            StartInfo.Arguments = $"\"{from}\" \"{to}\" /s /e /h /y";
+            StartInfo.Arguments = $"\"{from}\" \"{to}\" /s /e /h /y /i";
 
             try
             {
                 using (Process exeProcess = Process.Start(StartInfo))
                 {
                     exeProcess.WaitForExit();
+                    if (exeProcess.ExitCode != 0)
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception)
@@ -76,15 +81,21 @@ namespace GarriRio.Tools
             {
                 using (Process process = Process.Start(processStartInfo))
                 {
-                    output = process.StandardOutput.ReadToEnd();
-                    errorOutput = process.StandardError.ReadToEnd();
+                    // Both pipes are read at the same time, so a process that fills one of them
+                    // cannot block, and the wait below can run out.
+                    Task<string> outputTask = process.StandardOutput.ReadToEndAsync();
+                    Task<string> errorTask = process.StandardError.ReadToEndAsync();
 
                     process.WaitForExit(waitForProcessExitTime);
 
                     if (!process.HasExited)
                     {
                         process.Kill();
+                        return false;
                     }
+
+                    output = outputTask.Result;
+                    errorOutput = errorTask.Result;
 
                     return process.ExitCode == 0;
                 }
@@ -134,7 +145,7 @@ namespace GarriRio.Tools
                     string tempFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
                     if (Directory.Exists(tempFolder))
                     {
-                        break;
+                        continue;
                     }
 
                     Directory.CreateDirectory(tempFolder);

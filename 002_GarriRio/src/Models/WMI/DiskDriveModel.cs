@@ -26,7 +26,8 @@ namespace GarriRio.Models.WMI
             using (var searcher = new ManagementObjectSearcher(new WqlObjectQuery(
                 "SELECT Caption, DeviceID, Model, PNPDeviceID, SerialNumber FROM Win32_DiskDrive")))
             {
-                foreach (var drv in searcher.Get())
+                using (ManagementObjectCollection results = searcher.Get())
+                foreach (var drv in results)
                 {
                     diskDrives.Add(new DiskDriveModel()
                         {

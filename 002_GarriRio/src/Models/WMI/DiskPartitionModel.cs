@@ -11,11 +11,13 @@ namespace GarriRio.Models.WMI
         {
             List<DiskPartitionModel> partitions = new List<DiskPartitionModel>();
 
-            ManagementObjectSearcher moc = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskDrive.DeviceID=\"" + diskDriveId?.Replace("\"", "\\\"") + "\"} WHERE AssocClass = Win32_DiskDriveToDiskPartition");
-
-            foreach (ManagementObject mo in moc.Get())
+            using (ManagementObjectSearcher moc = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskDrive.DeviceID=\"" + diskDriveId?.Replace("\"", "\\\"") + "\"} WHERE AssocClass = Win32_DiskDriveToDiskPartition"))
+            using (ManagementObjectCollection results = moc.Get())
             {
-                partitions.Add(new DiskPartitionModel { DeviceID = mo["DeviceID"].ToString(), LogicalDrives = LogicalDriveModel.GetLogicalDriveFromPartition(mo["DeviceID"].ToString()) });
+                foreach (ManagementObject mo in results)
+                {
+                    partitions.Add(new DiskPartitionModel { DeviceID = mo["DeviceID"].ToString(), LogicalDrives = LogicalDriveModel.GetLogicalDriveFromPartition(mo["DeviceID"].ToString()) });
+                }
             }
 
             return partitions;

@@ -11,11 +11,13 @@ namespace GarriRio.Models.WMI
         {
             List<LogicalDriveModel> drives = new List<LogicalDriveModel>();
 
-            ManagementObjectSearcher moc = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID=\"" + deviceID?.Replace("\"", "\\\"") + "\"} WHERE AssocClass = Win32_LogicalDiskToPartition");
-
-            foreach (ManagementObject mo in moc.Get())
+            using (ManagementObjectSearcher moc = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID=\"" + deviceID?.Replace("\"", "\\\"") + "\"} WHERE AssocClass = Win32_LogicalDiskToPartition"))
+            using (ManagementObjectCollection results = moc.Get())
             {
-                drives.Add(new LogicalDriveModel() { DeviceID = mo["DeviceID"].ToString() });
+                foreach (ManagementObject mo in results)
+                {
+                    drives.Add(new LogicalDriveModel() { DeviceID = mo["DeviceID"].ToString() });
+                }
             }
 
             return drives;
