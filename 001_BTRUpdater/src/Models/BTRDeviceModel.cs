@@ -49,10 +49,10 @@ namespace BTRUpdater.Models
             {
                 var task = request.SendRequestAsync(timeout);
 
-                // Fixed 10-second cap, separate from the timeout passed to the request; on expiry
-                // the wrapper is disposed while the request may still be running. Completion
-                // counts as success whatever the task's result.
-                var completed =  await Task.WhenAny(task, Task.Delay(10000));
+                // A 10-second cap, or the timeout passed to the request when that is longer; on
+                // expiry the wrapper is disposed. Completion counts as success whatever the task's
+                // result.
+                var completed =  await Task.WhenAny(task, Task.Delay(Math.Max(timeout, 10000)));
 
                 if (completed == task)
                 {

@@ -52,8 +52,8 @@ namespace BTRUpdater.Models.Log
                 });
             }
 
-            // hh is the 12-hour clock with no AM/PM, so 14:05:09 shows as "02:05:09".
-            Message = string.Format("[{0:hh:mm:ss}] {1}", TimeStamp, rawMessage);
+            // HH is the 24-hour clock, so 14:05:09 shows as "14:05:09".
+            Message = string.Format("[{0:HH:mm:ss}] {1}", TimeStamp, rawMessage);
         }
 
         public DateTime TimeStamp
