@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using ReaderManagement;
 using Xunit;
 
@@ -28,6 +29,13 @@ namespace Tests
             Assert.Equal(0, reader.GetConfigRegister(0) & 0x40);
             Assert.Empty(HIDReader.ScanForReader());
             Assert.True(reader.SetConfigRegister(0, 0x40));
+
+            // a reader that is gone: no value read from it, no reset reported
+            HIDReader gone = new HIDReader("\\\\?\\hid#vid_20db&pid_0013#gone");
+            Assert.Throws<IOException>(() => gone.GetConfigRegister(5));
+            Assert.Null(gone.GetSerial());
+            Assert.Null(gone.GetFWVersion());
+            Assert.False(gone.ResetDevice());
         }
     }
 }

@@ -10,6 +10,14 @@ using Xunit;
 
 namespace Tests
 {
+    // Keeps posted callbacks until Run, as a GUI thread's queue does.
+    sealed class QueuedContext : SynchronizationContext
+    {
+        readonly ConcurrentQueue<(SendOrPostCallback, object)> posts = new ConcurrentQueue<(SendOrPostCallback, object)>();
+        public override void Post(SendOrPostCallback callback, object state) => posts.Enqueue((callback, state));
+        public void Run() { while (posts.TryDequeue(out var post)) post.Item1(post.Item2); }
+    }
+
     public class ManagerTests
     {
         static SerialPort Open(string path)
@@ -68,6 +76,32 @@ namespace Tests
             Assert.Equal(0, reader.ScanModeStatus);
 
             manager.RemoveReader(added.portName);
+            Assert.Equal(0, manager.ReaderCount);
+        }
+
+        [Fact]
+        public void R2_PostedEvents_WhoseSubscribersLeftBeforeTheyRun_AreSkipped()
+        {
+            QueuedContext gui = new QueuedContext();
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(gui);
+            Manager manager = new Manager(null, false, false, false);
+            SynchronizationContext.SetSynchronizationContext(previous);
+            string port = null;
+            ReaderListChangedEventHandler listed = (s, e) => port = e.portName;
+            manager.readerListChanged += listed;
+            manager.AddTestReader("Test reader", true, true, 1, 1, false);
+            gui.Run();
+            RfidReader reader = manager.GetReader(port);
+            TagChangedEventHandler changed = (s, e) => { };
+            reader.tagChanged += changed;
+
+            reader.StartHoldTagMode();
+            manager.RemoveReader(port);
+            reader.tagChanged -= changed;
+            manager.readerListChanged -= listed;
+
+            gui.Run();
             Assert.Equal(0, manager.ReaderCount);
         }
 

@@ -22,6 +22,7 @@ namespace Tests
         public readonly string State;
         public readonly Manager Manager = new Manager(null, false, false, false);
         public readonly RfidReader Reader;
+        public readonly SerialPort Port;
         readonly Process simulator;
 
         public SimulatedReader(params string[] state)
@@ -29,9 +30,9 @@ namespace Tests
             State = Path.Combine(Path.GetDirectoryName(Pty.Port), "state.txt");
             File.WriteAllLines(State, state.Length > 0 ? state : DefaultState);
             simulator = Hosts.StartStub("ReaderSimulator", $"\"{Pty.Other}\" \"{State}\"", "ready");
-            SerialPort port = new SerialPort(Pty.Port, 115200);
-            port.Open();
-            Manager.AddReader(port, "RFID HF Reader", true, true, false);
+            Port = new SerialPort(Pty.Port, 115200);
+            Port.Open();
+            Manager.AddReader(Port, "RFID HF Reader", true, true, false);
             Reader = Manager.GetReader(Pty.Port);
             // the ISO modes are the last of the requests that the reader sends when it is added
             Wait(() => Reader.IsoselectEnabled);
@@ -127,6 +128,10 @@ namespace Tests
 
             Step(done => { Reader.updateScanModeSuccessful += (s, e) => done(); Reader.UpdateScanMode(); });
             Assert.Equal(ScanModeFlags.Enable | ScanModeFlags.AC | ScanModeFlags.Ant | ScanModeFlags.Rssi, Reader.ScanModeF);
+
+            // a numeric scan mode waits for its confirmation before the next request goes out
+            Step(done => { Reader.changeScanModeSuccessful += (s, e) => done(); Reader.ChangeScanMode((short)0); Reader.UpdateHfFieldStatus(); });
+            Assert.Equal(0, Reader.ScanModeStatus);
         }
 
         [Fact]
@@ -295,6 +300,17 @@ namespace Tests
             Assert.Equal(10, Reader.TotalUpdatePackets);
             SimulatedReader.Wait(() => progress == 10);
             Assert.False(Reader.IsAlive);
+        }
+
+        [Fact]
+        public void R15_FirmwareUpdate_ThatCouldNotStart_CanBeTriedAgain()
+        {
+            byte[] image = { 1, 2, 3, 4 };
+            sim.Port.Close();
+            Step(done => { Reader.updateFailed += (s, e) => done(); Reader.UpdateFirmware(image); });
+
+            sim.Port.Open();
+            Step(done => { Reader.updateSuccessful += (s, e) => done(); Reader.UpdateFirmware(image); });
         }
 
         [Fact]

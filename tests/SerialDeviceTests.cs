@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
@@ -54,6 +55,22 @@ namespace Tests
             File.WriteAllLines(device.State, new[] { "temperature=30", "humidity=60" });
             SimulatedReader.Wait(() => readings.TryTake(out SensorDataReceivedEventArgs next, 2000) && Math.Abs(next.Temp - 30) < 0.01 && Math.Abs(next.Hum - 60) < 0.01);
             reader.CloseSerialPort();
+        }
+
+        [Fact]
+        public void R20_LfScan_WithoutComPorts_Completes()
+        {
+            Manager manager = new Manager(null, false, false, false);
+            LFManager lf = manager.LF;
+            Assert.Same(manager, lf.MyManager);
+            ManualResetEventSlim completed = new ManualResetEventSlim();
+            lf.scanCompleted += (s, e) => completed.Set();
+
+            Assert.True(lf.ScanOnce());
+
+            Assert.True(completed.Wait(5000));
+            SimulatedReader.Wait(() => !lf.portScanIsActive);
+            Assert.True(lf.ScanOnce());
         }
 
         [Fact]
@@ -120,7 +137,11 @@ namespace Tests
             Environment.SetEnvironmentVariable("FTD2XX_DEVICES", Path.Combine(folder, "ftdi.txt"));
             File.WriteAllText(Path.Combine(folder, "MotorConfig.xml"), "<DRV8811Config MotorState=\"Enabled\" MotorDirection=\"Reverse\" MotorSteps=\"1/4\" CurrentVref=\"1.0\" PulsesPerSecond=\"500\" MoveStepCount=\"200\" />");
 
+            // the file's dotted decimal is read the same under a culture with a decimal comma
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             DRV8811 board = DRV8811.CreateDRV8811(context, folder, true);
+            CultureInfo.CurrentCulture = culture;
 
             Assert.Equal(device.Pty.Port, board.PortName);
             Assert.Equal((MotorStates.Enabled, MotorDirections.Reverse, MotorSteps.Quarter, 500, 200), (board.MotorState, board.MotorDirection, board.MotorStep, board.PulsePerSecond, board.MoveStepCount));
@@ -137,9 +158,14 @@ namespace Tests
             Assert.True(board.IsRunning);
             Step(done => { board.stepsUpdated += (s, e) => { if (e.Success) done(); }; board.PulsePerSecond = 800; board.UpdateSteps(); });
             Step(done => { board.stepsStoped += (s, e) => { if (e.Success) done(); }; board.StopSteps(); });
+            // a reply with a stray byte in front is not taken, and spoils none of the later ones
+            File.AppendAllLines(device.State, new[] { "noise=1" });
+            board.StartMoveSteps();
+            Thread.Sleep(300);
+            Step(done => { board.moveSteps += (s, e) => { if (e.Success) done(); }; board.StartMoveSteps(); });
             string state = File.ReadAllText(device.State);
             Assert.Contains("vref=2.00", state);
-            Assert.Contains("moved=201", state);
+            Assert.Contains("moved=601", state);
             Assert.Contains("running=False", state);
 
             Assert.Equal(DRV8811.BackupErrors.FileNotFound, board.SetConfigFromFile(Path.Combine(folder, "missing.xml")).Value);

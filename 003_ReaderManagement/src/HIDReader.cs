@@ -26,7 +26,7 @@ namespace ReaderManagement
 		/// <summary>
 		/// Each exchange is a 9-byte feature report: byte 0 is the report ID (0), byte 1 the
 		/// command, then arguments. The reply is read into the same buffer, and byte 1 holds the
-		/// result.
+		/// result. When the exchange fails (device gone or not opened) an IOException is thrown.
 		/// </summary>
 		public byte GetConfigRegister(byte num)
 		{
@@ -37,16 +37,21 @@ namespace ReaderManagement
 			n_Resp[0] = 0;
 			n_Resp[1] = 0x02;
 			n_Resp[2] = num;
-			DeviceManagement.HidD_SetFeature(h_FileHndl, n_Resp, 9);
+			bool exchanged = DeviceManagement.HidD_SetFeature(h_FileHndl, n_Resp, 9);
 			// The report ID is reset before GetFeature because SetFeature may change the buffer.
 			n_Resp[0] = 0;
-			DeviceManagement.HidD_GetFeature(h_FileHndl, n_Resp, 9);
+			exchanged &= DeviceManagement.HidD_GetFeature(h_FileHndl, n_Resp, 9);
 			h_FileHndl.Close();
+			if (!exchanged)
+			{
+				throw new System.IO.IOException("HID feature report exchange failed: " + m_devPath);
+			}
 			return n_Resp[1];
 		}
 
 		/// <summary>
 		/// Command 0x07 replies with the serial in bytes 1 to 4, least significant byte first.
+		/// Returns null when the exchange fails.
 		/// </summary>
 		public string GetSerial()
 		{
@@ -54,10 +59,14 @@ namespace ReaderManagement
 			byte[] n_Resp = new byte[9];
 			n_Resp[0] = 0;
 			n_Resp[1] = 0x07;
-			DeviceManagement.HidD_SetFeature(h_FileHndl, n_Resp, 9);
+			bool exchanged = DeviceManagement.HidD_SetFeature(h_FileHndl, n_Resp, 9);
 			n_Resp[0] = 0;
-			DeviceManagement.HidD_GetFeature(h_FileHndl, n_Resp, 9);
+			exchanged &= DeviceManagement.HidD_GetFeature(h_FileHndl, n_Resp, 9);
 			h_FileHndl.Close();
+			if (!exchanged)
+			{
+				return null;
+			}
 			// Little-endian to uint, padded to 8 digits. For example bytes 0x39 0x30 0x00 0x00
 			// give 12345, shown as "00012345".
 			return (n_Resp[1] + 256u * (n_Resp[2] + 256u * (n_Resp[3] + 256u * n_Resp[4]))).ToString("D8");
@@ -65,6 +74,7 @@ namespace ReaderManagement
 
 		/// <summary>
 		/// Sends the same command as GetSerial; bytes 6 and 5 of the reply hold major and minor.
+		/// Returns null when the exchange fails.
 		/// </summary>
 		public string GetFWVersion()
 		{
@@ -72,10 +82,14 @@ namespace ReaderManagement
 			byte[] n_Resp = new byte[9];
 			n_Resp[0] = 0;
 			n_Resp[1] = 0x07;
-			DeviceManagement.HidD_SetFeature(h_FileHndl, n_Resp, 9);
+			bool exchanged = DeviceManagement.HidD_SetFeature(h_FileHndl, n_Resp, 9);
 			n_Resp[0] = 0;
-			DeviceManagement.HidD_GetFeature(h_FileHndl, n_Resp, 9);
+			exchanged &= DeviceManagement.HidD_GetFeature(h_FileHndl, n_Resp, 9);
 			h_FileHndl.Close();
+			if (!exchanged)
+			{
+				return null;
+			}
 			// Minor is padded to two digits, so major 1 and minor 5 give "1.05".
 			return n_Resp[6] + "." + n_Resp[5].ToString("D2");
 		}
@@ -122,16 +136,17 @@ namespace ReaderManagement
 			inBuffer[3] = 0x00;
 			inBuffer[4] = 0x00;
 			inBuffer[5] = 0x00;
-			DeviceManagement.HidD_SetFeature(h_FileHndl, inBuffer, 9);
+			bool exchanged = DeviceManagement.HidD_SetFeature(h_FileHndl, inBuffer, 9);
 			inBuffer[0] = 0;
-			DeviceManagement.HidD_GetFeature(h_FileHndl, inBuffer, 9);
+			exchanged &= DeviceManagement.HidD_GetFeature(h_FileHndl, inBuffer, 9);
 			h_FileHndl.Close();
-			return (inBuffer[1] == 0x00);
+			return exchanged && (inBuffer[1] == 0x00);
 		}
 
 		/// <summary>
 		/// Clears bit 0x40 of register 0 and resets the device. The reset is skipped if the write
-		/// fails. Other bits are kept by read-modify-write.
+		/// fails. Other bits are kept by read-modify-write, so a register 0 that cannot be read
+		/// throws the IOException of GetConfigRegister.
 		/// </summary>
 		public bool SetIntoCDCMode()
 		{

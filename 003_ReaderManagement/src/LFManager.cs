@@ -55,7 +55,7 @@ namespace ReaderManagement
             //Set synchronization context
             this.context = context;
 
-            // The manager argument is not stored here; set MyManager separately.
+            MyManager = manager;
             AddDefaultReaderTypesToList();
         }
 
@@ -89,6 +89,25 @@ namespace ReaderManagement
                     portScanThread.Start(ports[i]);
                     Thread.Sleep(0);
                 }
+            }
+
+            // With no COM port, no ScanOnPort thread will call ScanFinished, so completion and
+            // the restart decision happen here; a restart runs on a new thread.
+            if (portList.Count == 0)
+            {
+                OnScanCompleted(new ScanCompletedEventArgs(newReaderCount, isAutoScan, true));
+                lock (scanStatusLock)
+                {
+                    if (!autoScanIsActive)
+                    {
+                        portScanIsActive = false;
+                        return;
+                    }
+                }
+                Thread.Sleep(1000);
+                Thread scanThread = new Thread(ScanPorts);
+                scanThread.IsBackground = true;
+                scanThread.Start(true);
             }
         }
         
@@ -225,12 +244,12 @@ namespace ReaderManagement
         protected virtual void OnReaderListChanged(LFReaderListChangedEventArgs e)
         {
             if (this.LFreaderListChanged != null)
-                context.Post(innerArgs => LFreaderListChanged(this, e), e);
+                context.Post(innerArgs => LFreaderListChanged?.Invoke(this, e), e);
         }
         protected virtual void OnScanCompleted(ScanCompletedEventArgs e)
         {
             if (this.scanCompleted != null)
-                context.Post(innerArgs => scanCompleted(this, e), e);
+                context.Post(innerArgs => scanCompleted?.Invoke(this, e), e);
         }
 
         /// <summary>
@@ -335,9 +354,15 @@ namespace ReaderManagement
             lock (rfidReaderList)
 
             {
-                // Only one reader is kept per 8-byte serial, so a reader found again replaces the
-                // old entry.
-                RemoveReader(sensorserial);
+                // The serial holds the reader type, which readers of one model share, so only a
+                // reader found again on its own port replaces the old entry.
+                RfidReaderTI_LF_MDR2 oldReader = GetReader(portName);
+                if (oldReader != null)
+                {
+                    oldReader.CloseSerialPort();
+                    rfidReaderList.Remove(oldReader);
+                    OnReaderListChanged(new LFReaderListChangedEventArgs(oldReader.serial, ReaderListAction.ReaderRemoved, null));
+                }
 
                 RfidReaderTI_LF_MDR2 reader = new RfidReaderTI_LF_MDR2(portName, sensorserial,context);
                 rfidReaderList.Add(reader);

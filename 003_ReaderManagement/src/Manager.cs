@@ -67,27 +67,27 @@ namespace ReaderManagement
 		protected virtual void OnReaderListChanged(ReaderListChangedEventArgs e)
 		{
 			if (readerListChangedHandler != null)
-				context.Post(delegate(object innerArgs) { readerListChangedHandler(this, e); }, e);
+				context.Post(delegate(object innerArgs) { readerListChangedHandler?.Invoke(this, e); }, e);
 		}
 		protected virtual void OnSelretecReaderListChanged(SelretecReaderListChangedEventArgs e)
 		{
 			if (selretecReaderListChangedHandler != null)
-				context.Post(delegate(object innerArgs) { selretecReaderListChangedHandler(this, e); }, e);
+				context.Post(delegate(object innerArgs) { selretecReaderListChangedHandler?.Invoke(this, e); }, e);
 		}
 		protected virtual void OnScemtecReaderListChanged(ScemtecReaderListChangedEventArgs e)
 		{
 			if (scemtecReaderListChangedHandler != null)
-				context.Post(delegate(object innerArgs) { scemtecReaderListChangedHandler(this, e); }, e);
+				context.Post(delegate(object innerArgs) { scemtecReaderListChangedHandler?.Invoke(this, e); }, e);
 		}
 		protected virtual void OnScanCompleted(ScanCompletedEventArgs e)
 		{
 			if (scanCompletedHandler != null)
-				context.Post(delegate(object innerArgs) { scanCompletedHandler(this, e); }, e);
+				context.Post(delegate(object innerArgs) { scanCompletedHandler?.Invoke(this, e); }, e);
 		}
 		protected virtual void OnNewHIDReaderList(HIDReaderEventArgs e)
 		{
 			if (newHIDReaderListHandler != null)
-				context.Post(delegate(object innerArgs) { newHIDReaderListHandler(this, e); }, e);
+				context.Post(delegate(object innerArgs) { newHIDReaderListHandler?.Invoke(this, e); }, e);
 		}
 		#endregion
 		#region Port scanning
@@ -264,6 +264,9 @@ namespace ReaderManagement
 			}
 			else
 			{
+				// scanFinishedLock is held while the ports are added, so a port that finishes
+				// quickly cannot empty portList while other ports are still being added.
+				lock (scanFinishedLock)
 				for (int i = 0; i < portNames.Length; i++)
 				{
 					// ParsePortName may rewrite the entry in place to its bare COMn form; the same
@@ -271,8 +274,7 @@ namespace ReaderManagement
 					// match it.
 					if (ParsePortName(ref portNames[i]))
 					{
-						// The name is added before its thread starts, so a port that finishes
-						// quickly cannot empty portList while other ports are still being added.
+						// The name is added before its thread starts, so ScanFinished can find it.
 						portList.Add(portNames[i]);
 						new Thread(ScanOnPort) { IsBackground = true }.Start(portNames[i]);
 						Thread.Sleep(0); // give the other thread 0ms for creation
@@ -468,7 +470,7 @@ namespace ReaderManagement
 				bool receivedCommand = false;
 				// A reply frame is 15 bytes: ACK at j, STX at j+1, 12 serial characters at j+2 to
 				// j+13 and ETX at j+14.
-				for (int j = 0; j < byteList.Count-15; j++)
+				for (int j = 0; j <= byteList.Count-15; j++)
 				{
 					if ((byteList[j] == 0x06) && (byteList[j + 1] == 0x02) && (byteList[j + 14] == 0x03))
 					{
@@ -620,9 +622,8 @@ namespace ReaderManagement
 		{
 			lock (readerTypesList)
 			{
-				// A new list object replaces the old one, so threads already locked on the old
-				// instance are not kept out by later locks on the new one.
-				readerTypesList = new List<ReaderType>();
+				// The list is emptied in place, so every thread keeps locking the same object.
+				readerTypesList.Clear();
 			}
 		}
 		public void AddReaderType(ReaderType newReaderType)
@@ -687,6 +688,7 @@ namespace ReaderManagement
 				return false;
 			lock (readerTypesList)
 			{
+				XmlTextReader reader = null;
 				try
 				{
 					// When no file exists, the defaults are written and then read back below;
@@ -697,7 +699,7 @@ namespace ReaderManagement
 						AddDefaultReaderTypesToList();
 						WriteReaderTypesToFile();
 					}
-					XmlTextReader reader = new XmlTextReader(ReaderTypesFilePath);
+					reader = new XmlTextReader(ReaderTypesFilePath);
 					// No resolver is set, so external entities and DTDs in the file are not
 					// fetched.
 					reader.XmlResolver = null;
@@ -740,7 +742,11 @@ namespace ReaderManagement
 					reader.Close();
 					return true;
 				}
-				catch (Exception) { return false; }
+				catch (Exception)
+				{
+					reader?.Close();
+					return false;
+				}
 			}
 		}
 		public bool WriteReaderTypesToFile()
@@ -808,10 +814,12 @@ namespace ReaderManagement
 				// Removing first means a rescan of a port replaces its reader instead of adding a
 				// second one.
 				RemoveReader(sp.PortName); // remove the reader if already added
-				// In unique mode a second reader is not added; its port stays open but is not
-				// tracked here.
+				// In unique mode a second reader is not added, and its port is closed.
 				if (IsUniqueReaderMode && rfidReaderList.Count == 1)
+				{
+					CloseSerialPort(sp);
 					return;
+				}
 				// create reader
 				RfidReader reader = new RfidReader(sp, readerType, allowSoundPlay, allowHfPowerSet, context, IsTagEmulatorMode, displayBatteryState);
 				// add to managerList

@@ -136,7 +136,7 @@ namespace ReaderManagement
             if (this.readerListChanged != null)
             {
                 // Invoke methode in context of the subscribers (out of "this"-context)
-                context.Post(delegate(object innerArgs) { this.readerListChanged(this, e); }, e);
+                context.Post(delegate(object innerArgs) { this.readerListChanged?.Invoke(this, e); }, e);
             }
         }
 
@@ -146,7 +146,7 @@ namespace ReaderManagement
             if (this.tagChanged != null)
             {
                 // Invoke methode in context of the subscribers (out of "this"-context)
-                context.Post(delegate(object innerArgs) { this.tagChanged(this, e); }, e);
+                context.Post(delegate(object innerArgs) { this.tagChanged?.Invoke(this, e); }, e);
             }
         }
 #endregion // Events notifying networkManager tasks completed or failed
@@ -182,9 +182,8 @@ namespace ReaderManagement
         /// <param name="context">To be able to notify the Frontend of state-changes</param>
         public NetworkManager(SynchronizationContext context, Manager manager)
         {
-            // Only the context is stored; the manager argument is not assigned to myManager, so
-            // MyManager stays null until its setter is used.
             this.context = context;
+            MyManager = manager;
         }
 
         public Manager MyManager
@@ -339,10 +338,9 @@ namespace ReaderManagement
 
                 // Create new tag collection of network enabled (tag selection is updated bei 'getDump'-reply) (insert empty collection)
                 List<string> tagListToRemove = new List<string>();
-                // This locks the dictionary object itself, not tagListLock, which is what
-                // AddRfidTag and CreateTag lock, so it does not exclude them. No TagRemoved events
-                // are raised here.
-                lock (TagList) {
+                // tagListLock is what AddRfidTag and CreateTag lock, so they are kept out while the
+                // list is emptied. No TagRemoved events are raised here.
+                lock (tagListLock) {
                     foreach (KeyValuePair<string, Dictionary<string, string>> pair in TagList) { tagListToRemove.Add(pair.Key); }
                     foreach (string key in tagListToRemove) { TagList.Remove(key);}
                 }
@@ -654,7 +652,9 @@ namespace ReaderManagement
                     // Subscribe COMMON instance maintenance.
                     if (myLowLevelServiceClient.Common_Subscribe())
                     {
-                        // Start timer for triggering keepalive events
+                        // Start timer for triggering keepalive events; the timer of an earlier
+                        // subscription is stopped first
+                        subscriptionTimer?.Dispose();
                         subscriptionTimer = new System.Timers.Timer();
                         subscriptionTimer.Interval = 30000;
                         subscriptionTimer.Elapsed += new ElapsedEventHandler(this.subscriptionTimer_Elapsed);

@@ -76,6 +76,7 @@ namespace ReaderManagement
         private SerialPort mySerialPort;
         private string portName = "";
         private string receivedData = "";
+        private object receivedDataLock = new object();
         private List<RfidTag> tagList = new List<RfidTag>();
         private TagChangedEventHandler tagChangedEvent;
 

@@ -606,7 +606,7 @@ namespace ReaderManagement
         /// </summary>
         private void ParseReaderResetAnswer(string answer, bool switchMode)
         {
-            // Only OK clears the wait, and one handler serves both a reset and a mode switch.
+            // OK and ERROR clear the wait, and one handler serves both a reset and a mode switch.
             if (answer.Equals("OK"))
             {
                 waitForConfirmation = RequestType.None;
@@ -622,6 +622,7 @@ namespace ReaderManagement
             }
             if (answer.StartsWith("ERROR"))
             {
+                waitForConfirmation = RequestType.None;
                 if (switchMode)
                 {
                     OnSwitchModeFailed();
@@ -1296,6 +1297,7 @@ namespace ReaderManagement
                 }
                 catch (Exception)
                 {
+                    UpdateInProgress = false;
                     OnUpdatedFailed();
                 }
                 return;
@@ -1322,7 +1324,9 @@ namespace ReaderManagement
             }
             catch (Exception)
             {
-                // emc Probably has been removed
+                // emc Probably has been removed: the update ends as failed
+                UpdateInProgress = false;
+                OnUpdatedFailed();
             }
         }
 

@@ -206,7 +206,7 @@ namespace ReaderManagement {
         /// <remarks>The current SynchronizationContext will be captured.</remarks>
         protected virtual void OnLockTransponderBlockSuccessful(TagStateEventArgs e) {
             if (dz != null) {
-                guiSynchContext.Post(innerArgs => { dz(this, e); }, e);
+                guiSynchContext.Post(innerArgs => { dz?.Invoke(this, e); }, e);
             }
         }
 
@@ -215,7 +215,7 @@ namespace ReaderManagement {
         /// <remarks>The current SynchronizationContext will be captured.</remarks>
         protected virtual void OnLockTransponderBlockFailed(TagStateEventArgs e) {
             if (ea != null) {
-                guiSynchContext.Post(innerArgs => { ea(this, e); }, e);
+                guiSynchContext.Post(innerArgs => { ea?.Invoke(this, e); }, e);
             }
         }
         #endregion
@@ -260,7 +260,7 @@ namespace ReaderManagement {
         /// <remarks>The current SynchronizationContext will be captured.</remarks>
         protected virtual void OnGetTransponderLockStateSuccessful(TagStateEventArgs e) {
             if (eb != null) {
-                guiSynchContext.Post(innerArgs => { eb(this, e); }, e);
+                guiSynchContext.Post(innerArgs => { eb?.Invoke(this, e); }, e);
             }
         }
 
@@ -269,7 +269,7 @@ namespace ReaderManagement {
         /// <remarks>The current SynchronizationContext will be captured.</remarks>
         protected virtual void OnGetTransponderLockStateFailed(TagStateEventArgs e) {
             if (ec != null) {
-                guiSynchContext.Post(innerArgs => { ec(this, e); }, e);
+                guiSynchContext.Post(innerArgs => { ec?.Invoke(this, e); }, e);
             }
         }       
         #endregion

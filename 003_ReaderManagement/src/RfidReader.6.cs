@@ -144,6 +144,9 @@ namespace ReaderManagement
                             WaitForConfirmation = request.Type;
                             CurrentRequest = request;
                         }
+                        // The type the wait loop below waits on; a numeric scan mode waits for
+                        // the flags confirmation.
+                        RequestType awaitedType = request.Type;
 
                         switch (request.Type)
                         {
@@ -171,7 +174,7 @@ namespace ReaderManagement
                                 // The confirmation for a numeric scan mode arrives as a flags
                                 // confirmation, so the wait loop below ends when that type is
                                 // cleared or replaced.
-                                WaitForConfirmation = RequestType.ChangeScanModeFlags;
+                                WaitForConfirmation = awaitedType = RequestType.ChangeScanModeFlags;
                                 MySerialPort.Write("AT+SCAN" + scanMode + "\r\n");
                                 break;
 
@@ -381,10 +384,10 @@ namespace ReaderManagement
                             lock (waitForConfirmationLock)
                             {
                                 // The wait ends as soon as another thread changes
-                                // WaitForConfirmation away from this request's type, which is how
+                                // WaitForConfirmation away from the awaited type, which is how
                                 // a response handler signals that the reader confirmed or
                                 // answered.
-                                if (WaitForConfirmation != request.Type)
+                                if (WaitForConfirmation != awaitedType)
                                 {
                                     break;
                                 }

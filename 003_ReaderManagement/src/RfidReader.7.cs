@@ -396,8 +396,9 @@ namespace ReaderManagement
                 }
                 catch (Exception ex)
                 {
-                    // On a write failure UpdateInProgress stays true, so later UpdateFirmware
-                    // calls return early from the check above.
+                    // On a write failure UpdateInProgress is cleared, so a later UpdateFirmware
+                    // call can try again.
+                    UpdateInProgress = false;
                     OnUpdatedFailed();
                     return;
                 }

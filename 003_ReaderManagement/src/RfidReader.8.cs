@@ -37,7 +37,7 @@ namespace ReaderManagement
                     // the ones seen by the null check above. The same event args object is shared
                     // with the raiser, so changes made to it after posting are visible to the
                     // handlers.
-                    uiContext.Post(innerArgs => { tagChangedEvent(this, e); }, e);
+                    uiContext.Post(innerArgs => { tagChangedEvent?.Invoke(this, e); }, e);
                 }
             }
 
@@ -61,7 +61,7 @@ namespace ReaderManagement
                 SynchronizationContext uiContext = guiSynchContext;
                 // The state argument passed to Post is not used inside the lambda; the event args
                 // are captured by the closure instead.
-                uiContext.Post(innerArgs => { transceiveIso14443ASuccessful(this, e); }, e);
+                uiContext.Post(innerArgs => { transceiveIso14443ASuccessful?.Invoke(this, e); }, e);
             }
         }
 
@@ -78,7 +78,7 @@ namespace ReaderManagement
                 SynchronizationContext uiContext = guiSynchContext;
                 // This raises the same TagChanged event, so subscribers cannot tell demo changes
                 // from real ones.
-                uiContext.Post(innerArgs => { tagChangedEvent(this, e); }, e);
+                uiContext.Post(innerArgs => { tagChangedEvent?.Invoke(this, e); }, e);
             }
         }
 
@@ -101,7 +101,7 @@ namespace ReaderManagement
             {
 
                 SynchronizationContext uiContext = guiSynchContext;
-                uiContext.Post(innerArgs => { readSelectedTagMemorySuccessful(this, e); }, e);
+                uiContext.Post(innerArgs => { readSelectedTagMemorySuccessful?.Invoke(this, e); }, e);
             }
         }
 
@@ -123,7 +123,7 @@ namespace ReaderManagement
             {
 
                 SynchronizationContext uiContext = guiSynchContext;
-                uiContext.Post(innerArgs => { readSelectedTagMemoryFailed(this, e); }, e);
+                uiContext.Post(innerArgs => { readSelectedTagMemoryFailed?.Invoke(this, e); }, e);
             }
         }
 
@@ -143,7 +143,7 @@ namespace ReaderManagement
             if (null != writeSelectedTagMemorySuccessful)
             {
                 SynchronizationContext uiContext = guiSynchContext;
-                uiContext.Post(innerArgs => { writeSelectedTagMemorySuccessful(this, e); }, e);
+                uiContext.Post(innerArgs => { writeSelectedTagMemorySuccessful?.Invoke(this, e); }, e);
             }
         }
 
@@ -161,7 +161,7 @@ namespace ReaderManagement
             if (null != writeSelectedTagMemoryFailed)
             {
                 SynchronizationContext uiContext = guiSynchContext;
-                uiContext.Post(innerArgs => { writeSelectedTagMemoryFailed(this, e); }, e);
+                uiContext.Post(innerArgs => { writeSelectedTagMemoryFailed?.Invoke(this, e); }, e);
             }
         }
 
@@ -181,7 +181,7 @@ namespace ReaderManagement
             if (null != readWriteTagMemRowProgess)
             {
                 SynchronizationContext uiContext = guiSynchContext;
-                uiContext.Post(innerArgs => { readWriteTagMemRowProgess(this, e); }, e);
+                uiContext.Post(innerArgs => { readWriteTagMemRowProgess?.Invoke(this, e); }, e);
             }
         }
 
@@ -201,7 +201,7 @@ namespace ReaderManagement
             if (null != reflectSuccessful)
             {
                 SynchronizationContext uiContext = guiSynchContext;
-                uiContext.Post(innerArgs => { reflectSuccessful(this, e); }, e);
+                uiContext.Post(innerArgs => { reflectSuccessful?.Invoke(this, e); }, e);
             }
         }
 
@@ -219,7 +219,7 @@ namespace ReaderManagement
             if (null != reflectFailed)
             {
                 SynchronizationContext uiContext = guiSynchContext;
-                uiContext.Post(innerArgs => { reflectFailed(this, e); }, e);
+                uiContext.Post(innerArgs => { reflectFailed?.Invoke(this, e); }, e);
             }
         }
 
@@ -239,7 +239,7 @@ namespace ReaderManagement
             if (null != receivedErrorMessage)
             {
                 SynchronizationContext uiContext = guiSynchContext;
-                uiContext.Post(innerArgs => { receivedErrorMessage(this, e); }, e);
+                uiContext.Post(innerArgs => { receivedErrorMessage?.Invoke(this, e); }, e);
             }
         }
 
@@ -259,7 +259,7 @@ namespace ReaderManagement
             if (null != readRegisterSuccessful)
             {
                 SynchronizationContext uiContext = guiSynchContext;
-                uiContext.Post(innerArgs => { readRegisterSuccessful(this, e); }, e);
+                uiContext.Post(innerArgs => { readRegisterSuccessful?.Invoke(this, e); }, e);
             }
         }
 
@@ -279,7 +279,7 @@ namespace ReaderManagement
             if (null != getLEDStateSingleSuccessful)
             {
                 SynchronizationContext uiContext = guiSynchContext;
-                uiContext.Post(innerArgs => { getLEDStateSingleSuccessful(this, e); }, e);
+                uiContext.Post(innerArgs => { getLEDStateSingleSuccessful?.Invoke(this, e); }, e);
             }
         }
 
@@ -297,7 +297,7 @@ namespace ReaderManagement
             if (null != getAllLEDStatesSuccessful)
             {
                 SynchronizationContext uiContext = guiSynchContext;
-                uiContext.Post(innerArgs => { getAllLEDStatesSuccessful(this, e); }, e);
+                uiContext.Post(innerArgs => { getAllLEDStatesSuccessful?.Invoke(this, e); }, e);
             }
         }
 
@@ -316,7 +316,7 @@ namespace ReaderManagement
             if (null != setLEDStateSuccessful)
             {
                 SynchronizationContext uiContext = guiSynchContext;
-                uiContext.Post(innerArgs => { setLEDStateSuccessful(this, e); }, e);
+                uiContext.Post(innerArgs => { setLEDStateSuccessful?.Invoke(this, e); }, e);
             }
 
         }
@@ -335,7 +335,7 @@ namespace ReaderManagement
             if (null != setLEDStateFailed)
             {
                 SynchronizationContext uiContext = guiSynchContext;
-                uiContext.Post(innerArgs => { setLEDStateFailed(this, e); }, e);
+                uiContext.Post(innerArgs => { setLEDStateFailed?.Invoke(this, e); }, e);
             }
 
         }
@@ -355,7 +355,7 @@ namespace ReaderManagement
             if (null != getChallengeSuccessful)
             {
                 SynchronizationContext uiContext = guiSynchContext;
-                uiContext.Post(innerArgs => { getChallengeSuccessful(this, e); }, e);
+                uiContext.Post(innerArgs => { getChallengeSuccessful?.Invoke(this, e); }, e);
             }
         }
 
@@ -375,7 +375,7 @@ namespace ReaderManagement
             if (null != emvCoTestFailed)
             {
                 SynchronizationContext uiContext = guiSynchContext;
-                uiContext.Post(innerArgs => { emvCoTestFailed(this, e); }, e);
+                uiContext.Post(innerArgs => { emvCoTestFailed?.Invoke(this, e); }, e);
             }
         }
 

@@ -590,15 +590,15 @@ namespace ReaderManagement
             if (getBatteryVoltageSuccessful != null)
             {
                 // The handler is read again inside the posted lambda, so a subscriber that
-                // detaches between this null check and the GUI thread running the post leaves it
-                // null there and the call throws on the GUI thread. The same holds for every Post
+                // detaches between this null check and the GUI thread running the post is not
+                // called, and a field left null there is skipped. The same holds for every Post
                 // block in this file.
                 guiSynchContext.Post(innerArgs =>
                 {
                     // The lambda uses the captured e rather than innerArgs, so the state argument
                     // of Post is not what handlers see; both refer to the same object, and a
                     // caller that changes e after this call changes what the handler reads.
-                    getBatteryVoltageSuccessful(this, e);
+                    getBatteryVoltageSuccessful?.Invoke(this, e);
                 }, e);
             }
         }
@@ -626,7 +626,7 @@ namespace ReaderManagement
             {
                 guiSynchContext.Post(innerArgs =>
                 {
-                    getBatteryCurrentSuccessful(this, e);
+                    getBatteryCurrentSuccessful?.Invoke(this, e);
                 }, e);
             }
         }
@@ -654,7 +654,7 @@ namespace ReaderManagement
             {
                 guiSynchContext.Post(innerArgs =>
                 {
-                    getBatteryCapacitySuccessful(this, e);
+                    getBatteryCapacitySuccessful?.Invoke(this, e);
                 }, e);
             }
         }
@@ -682,7 +682,7 @@ namespace ReaderManagement
             {
                 guiSynchContext.Post(innerArgs =>
                 {
-                    getBatteryPercentSuccessful(this, e);
+                    getBatteryPercentSuccessful?.Invoke(this, e);
                 }, e);
             }
         }
@@ -710,7 +710,7 @@ namespace ReaderManagement
             {
                 guiSynchContext.Post(innerArgs =>
                 {
-                    getBatteryTimeRemainingSuccessful(this, e);
+                    getBatteryTimeRemainingSuccessful?.Invoke(this, e);
                 }, e);
             }
         }
@@ -754,7 +754,7 @@ namespace ReaderManagement
             {
                 guiSynchContext.Post(innerArgs =>
                 {
-                    setSigningKeyFailed(this, e);
+                    setSigningKeyFailed?.Invoke(this, e);
                 }, e);
             }
         }
@@ -775,7 +775,7 @@ namespace ReaderManagement
             {
                 guiSynchContext.Post(innerArgs =>
                 {
-                    signTransponderSuccessful(this, e);
+                    signTransponderSuccessful?.Invoke(this, e);
                 }, e);
             }
         }
@@ -792,7 +792,7 @@ namespace ReaderManagement
             {
                 guiSynchContext.Post(innerArgs =>
                 {
-                    signTransponderFailed(this, e);
+                    signTransponderFailed?.Invoke(this, e);
                 }, e);
             }
         }
@@ -809,7 +809,7 @@ namespace ReaderManagement
             {
                 guiSynchContext.Post(innerArgs =>
                 {
-                    verifyTransponderSuccessful(this, e);
+                    verifyTransponderSuccessful?.Invoke(this, e);
                 }, e);
             }
         }
@@ -826,7 +826,7 @@ namespace ReaderManagement
             {
                 guiSynchContext.Post(innerArgs =>
                 {
-                    verifyTransponderFailed(this, e);
+                    verifyTransponderFailed?.Invoke(this, e);
                 }, e);
             }
         }

@@ -13,15 +13,15 @@ namespace ReaderManagement
     {
         #region ParseAnswer
         /// <summary>
-        /// Runs on the serial port's event thread. Everything happens under a lock on receivedData,
-        /// so two DataReceived events never interleave their bytes. The outer catch swallows every
+        /// Runs on the serial port's event thread. Everything happens under receivedDataLock, so
+        /// two DataReceived events never interleave their bytes. The outer catch swallows every
         /// exception, so a failing parser never ends the handler. It does, however, drop the rest
         /// of the bytes read in that pass.
         /// </summary>
         private void DataReceivedHandler(object sender, SerialDataReceivedEventArgs e)
         {
             string line;
-            lock (receivedData)
+            lock (receivedDataLock)
             {
                 try
                 {
@@ -420,7 +420,7 @@ namespace ReaderManagement
                 if (match.Success)
                 {
                     // Reply: original message(on try #n)
-                    OnReflectSuccessful(new ReflectEventArgs(true, answer.Substring(7, answer.Length - 7 - match.Value.Length - 1), Convert.ToInt16(match.Value.Substring(9, match.Value.Length - 10))));
+                    OnReflectSuccessful(new ReflectEventArgs(true, answer.Substring(7, answer.Length - 7 - match.Value.Length), Convert.ToInt16(match.Value.Substring(9, match.Value.Length - 10))));
                 }
             }
 

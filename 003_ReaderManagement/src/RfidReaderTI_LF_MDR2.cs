@@ -280,7 +280,8 @@ namespace ReaderManagement
         private void DataReceivedHandler(object sender, SerialDataReceivedEventArgs e)
         {
             // Runs on a serial port worker thread. The buffer is cleared at the end of each call,
-            // so every call handles only the bytes that were available at that moment.
+            // so every call handles only the bytes that were available at that moment, but for
+            // the first part of a sensor answer, which waits for the rest.
             lock (receivedData)
             {
                 try
@@ -318,9 +319,14 @@ namespace ReaderManagement
                         {
                             double temp = 0.0;
                             double hum = 0.0;
-                            // Only a frame of exactly 11 bytes is decoded. Any other length, such
-                            // as an answer split over two events, is reported to listeners as
+                            // Only a frame of exactly 11 bytes is decoded. Fewer bytes are an
+                            // answer split over two events: they are kept until the rest
+                            // arrives. A longer answer is reported to listeners as
                             // double.MinValue for both values.
+                            if (receivedData.Count < 11)
+                            {
+                                return;
+                            }
                             if (receivedData.Count != 11)
                             {
                                 waitForConfirmation = RequestType.None;
@@ -346,7 +352,8 @@ namespace ReaderManagement
                             }
                         }
                     }
-                    // Clearing after every call means bytes never carry over into the next answer.
+                    // Clearing after every call means bytes never carry over into the next answer,
+                    // except for a sensor answer that is not complete yet.
                     receivedData.Clear();
                 }
                 catch (Exception)
@@ -458,9 +465,8 @@ namespace ReaderManagement
             if (sensorDataReceivedHandler != null)
             {
                 // The handler field is read when the post runs, not when it is queued, so a
-                // listener removed in between may still be called, or the call may find the field
-                // null.
-                guiSynchContext.Post(innerArgs => sensorDataReceivedHandler(this, e), e);
+                // listener removed in between is not called; a field found null is skipped.
+                guiSynchContext.Post(innerArgs => sensorDataReceivedHandler?.Invoke(this, e), e);
             }
         }
     }

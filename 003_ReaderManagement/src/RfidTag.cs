@@ -105,12 +105,11 @@ namespace ReaderManagement
             Type = "";
 
             // blockCount is used as the size of the second dimension here, which differs from
-            // ConvertToMemoryArray. Trailing characters that do not fill a whole row are dropped.
-            // For example, 10 characters with 4 gives a 2 x 4 array, and the last 2 characters are
-            // lost.
+            // ConvertToMemoryArray. A last row that the characters do not fill is padded with 0.
+            // For example, 10 characters with 4 gives a 3 x 4 array whose last 2 bytes are 0.
             if (tagMemoryString != null && blockCount > 0)
             {
-                int blockCount2 = tagMemoryString.Length / blockCount;
+                int blockCount2 = (tagMemoryString.Length + blockCount - 1) / blockCount;
                 TagMemory = new byte[blockCount2, blockCount];
             }
             else
@@ -126,7 +125,7 @@ namespace ReaderManagement
                     try
                     {
                         // Characters above 255 make Convert.ToByte throw, and they are stored as
-                        // 0.
+                        // 0, as are the positions past the end of the string.
                         TagMemory[i, j] = Convert.ToByte(tagMemoryString[i * TagMemory.GetLength(1) + j]);
                     }
                     catch (Exception)

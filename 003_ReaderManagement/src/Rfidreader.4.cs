@@ -110,9 +110,18 @@ namespace ReaderManagement
 
         private void ParseReadTagFromMemoryAnswer(string line)
         {
-            // Raises success with the index and count given when the request was built. The reply
-            // line is not parsed.
-            TriggerEventInContext<ReadTagFromMemoryEventArgs>(cx, CurrentRequest.Parameters[0] as ReadTagFromMemoryEventArgs);
+            // Raises success on OK and failure on ERROR, with the index and count given when the
+            // request was built, and ends the wait. Data lines are not parsed.
+            if (line.Equals("OK"))
+            {
+                TriggerEventInContext<ReadTagFromMemoryEventArgs>(cx, CurrentRequest.Parameters[0] as ReadTagFromMemoryEventArgs);
+                waitForConfirmation = RequestType.None;
+            }
+            else if (line.StartsWith("ERROR"))
+            {
+                TriggerEventInContext<ReadTagFromMemoryEventArgs>(cw, CurrentRequest.Parameters[0] as ReadTagFromMemoryEventArgs);
+                waitForConfirmation = RequestType.None;
+            }
         }
         #endregion
 
@@ -217,7 +226,7 @@ namespace ReaderManagement
             {
                 // Only entries counted on this page are compared, which is why LastBatchSize is
                 // reset before the next page is queued.
-                if ((CurrentRequest.Parameters[0] as ReadAllTagsFromMemoryEventArgs).BatchSize == (CurrentRequest.Parameters[0] as ReadAllTagsFromMemoryEventArgs).LastBatchSize)
+                if ((CurrentRequest.Parameters[0] as ReadAllTagsFromMemoryEventArgs).BatchSize > 0 && (CurrentRequest.Parameters[0] as ReadAllTagsFromMemoryEventArgs).BatchSize == (CurrentRequest.Parameters[0] as ReadAllTagsFromMemoryEventArgs).LastBatchSize)
                 {
                     (CurrentRequest.Parameters[0] as ReadAllTagsFromMemoryEventArgs).LastBatchSize = 0;
                     (CurrentRequest.Parameters[0] as ReadAllTagsFromMemoryEventArgs).CurrentIndex += (CurrentRequest.Parameters[0] as ReadAllTagsFromMemoryEventArgs).BatchSize;

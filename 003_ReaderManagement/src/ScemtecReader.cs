@@ -1439,7 +1439,9 @@ namespace ReaderManagement
         public void StartHoldTagMode()
         {
             // Entering hold-tag mode hides the current tags on the GUI without clearing the list.
-            // Later tag events are held back until StartDemo sets ShowTags.
+            // Later tag events are held back until StartDemo sets ShowTags. Like AddRfidTag, the
+            // demo methods lock tagList before demoModeLock, so the two never wait on each other.
+            lock (this.tagList)
             lock (this.demoModeLock)
             {
                 if (this.DemoMode) return;
@@ -1453,6 +1455,7 @@ namespace ReaderManagement
 
         public void StopHoldTagMode()
         {
+            lock (this.tagList)
             lock (this.demoModeLock)
             {
                 if (!this.DemoMode) return;
@@ -1498,6 +1501,7 @@ namespace ReaderManagement
         public void StartDemo()
         {
             // Does nothing outside hold-tag mode. It re-sends every known tag as added.
+            lock (this.tagList)
             lock (this.demoModeLock)
             {
                 if (!this.demoMode) return;
@@ -1510,6 +1514,7 @@ namespace ReaderManagement
 
         public void StopDemo()
         {
+            lock (this.tagList)
             lock (this.demoModeLock)
             {
                 if (!this.demoMode) return;
@@ -1645,7 +1650,7 @@ namespace ReaderManagement
 
                 if (this.tagChanged != null)
                 {
-                    this.guiSynchContext.Post(innerArgs => { this.tagChanged(this, e); }, e);
+                    this.guiSynchContext.Post(innerArgs => { this.tagChanged?.Invoke(this, e); }, e);
                 }
             }
         }
@@ -1657,7 +1662,7 @@ namespace ReaderManagement
         {
             if (this.tagChanged != null)
             {
-                this.guiSynchContext.Post(innerArgs => { this.tagChanged(this, e); }, e);
+                this.guiSynchContext.Post(innerArgs => { this.tagChanged?.Invoke(this, e); }, e);
             }
         }
 
@@ -1717,7 +1722,7 @@ namespace ReaderManagement
         {
             if (this.changedAntenna != null)
             {
-                this.guiSynchContext.Post(innerArgs => { this.changedAntenna(this, e); }, e);
+                this.guiSynchContext.Post(innerArgs => { this.changedAntenna?.Invoke(this, e); }, e);
             }
         }
 
@@ -1727,7 +1732,7 @@ namespace ReaderManagement
         {
             if (this.inventoryTagsReceivedCount != null)
             {
-                this.guiSynchContext.Post(innerArgs => { this.inventoryTagsReceivedCount(this, e); }, e);
+                this.guiSynchContext.Post(innerArgs => { this.inventoryTagsReceivedCount?.Invoke(this, e); }, e);
             }
         }
 

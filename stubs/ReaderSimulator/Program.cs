@@ -304,7 +304,7 @@ class Simulator
         }
         else if ((m = Regex.Match(command, @"^AT\+REFLECT,(\d+),(\d+)=(.*)$")).Success)
         {
-            Send("Reply: " + m.Groups[3].Value + " (on try #1)", "OK");
+            Send("Reply: " + m.Groups[3].Value + "(on try #1)", "OK");
         }
         else if (command == "AT+RF?")
         {

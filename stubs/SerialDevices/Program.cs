@@ -1,6 +1,7 @@
 // Stand-ins for the library's other serial devices (not the real ones), each on one end of a pty pair:
 //   lf <pty> <state file>       TI TIRIS MDR-2 LF reader with a humidity and temperature sensor:
-//                               frames SOH, length, data, XOR of length and data.
+//                               frames SOH, length, data, XOR of length and data; a sensor answer
+//                               arrives in two parts, as it does at 9600 baud.
 //   scemtec <pty> <state file>  Scemtec HF reader: frames STX, ASCII payload, ETX, XOR of STX..ETX;
 //                               answers ACK STX payload ETX XOR, or NAK.
 //   drv8811 <pty> <state file>  DRV8811 stepper motor board: 5-byte commands, answered 00 00 01 (done)
@@ -8,7 +9,8 @@
 // The state file holds "key=value" lines and is read again for every request: lf reads temperature
 // and humidity; scemtec reads serial and "tag=<uid>,<antenna>" lines for the tags in the field, and
 // refuses every command with NAK while a "busy=" line is there. The
-// drv8811 board writes its motor state to the state file after each command.
+// drv8811 board writes its motor state to the state file after each command, and puts a stray byte
+// in front of its next answer while a "noise=" line is there.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -64,7 +66,14 @@ class Program
             {
                 answer = new byte[] { 0x00 };
             }
-            Send(new byte[] { 0x01, (byte)answer.Length }.Concat(answer).Append(Xor(answer.Prepend((byte)answer.Length))).ToArray());
+            byte[] frame = new byte[] { 0x01, (byte)answer.Length }.Concat(answer).Append(Xor(answer.Prepend((byte)answer.Length))).ToArray();
+            if (data[0] == 0x80)
+            {
+                Send(frame.Take(5).ToArray());
+                System.Threading.Thread.Sleep(50);
+                frame = frame.Skip(5).ToArray();
+            }
+            Send(frame);
         }
     }
 
@@ -127,7 +136,7 @@ class Program
         while (true)
         {
             byte[] command = Enumerable.Range(0, 5).Select(_ => (byte)Next()).ToArray();
-            bool done = true;
+            bool done = true, noise = State().ContainsKey("noise");
             switch (command[0])
             {
                 case 0xF1:
@@ -160,6 +169,7 @@ class Program
                     break;
             }
             File.WriteAllLines(stateFile, motor.Select(p => p.Key + "=" + p.Value));
+            if (noise) Send(0xFF);
             Send(0x00, 0x00, (byte)(done ? 0x01 : 0x00));
         }
     }

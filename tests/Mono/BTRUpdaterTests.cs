@@ -99,9 +99,10 @@ namespace MonoTests
         }
 
         [Fact]
-        public void R20_LfScanFindsTheLfReaderOnCOM8()
+        public void R20_LfScanFindsTheLfReadersOnCOM8AndCOM9()
         {
             (Process socat, Process simulator) = Start("COM8", "SerialDevices", "lf ", "temperature=20\nhumidity=30");
+            (Process socat2, Process simulator2) = Start("COM9", "SerialDevices", "lf ", "temperature=20\nhumidity=30");
             try
             {
                 LFManager lf = new Manager(null, false, false, false).LF;
@@ -111,16 +112,23 @@ namespace MonoTests
                 Assert.True(lf.ScanOnce());
 
                 Wait.For(() => completed != null);
+                // two readers of one model are both kept
                 Assert.NotNull(lf.GetReader("COM8"));
-                Assert.Equal(1, completed.ReaderCount);
+                Assert.NotNull(lf.GetReader("COM9"));
+                Assert.Equal(2, completed.ReaderCount);
                 lf.RemoveReader(null);
             }
             finally
             {
-                File.Delete("/dev/ttyUSBCOM8");
-                File.Delete("COM8");
+                foreach (string com in new[] { "COM8", "COM9" })
+                {
+                    File.Delete("/dev/ttyUSB" + com);
+                    File.Delete(com);
+                }
                 simulator.Kill();
                 socat.Kill();
+                simulator2.Kill();
+                socat2.Kill();
             }
         }
 

@@ -51,7 +51,9 @@ namespace NetworkTests
         [Fact]
         public void R25_NetworkReadersAndTags_FromTheServicesNotices()
         {
-            NetworkManager network = new Manager(null, false, false, false).Network;
+            Manager manager = new Manager(null, false, false, false);
+            NetworkManager network = manager.Network;
+            Assert.Same(manager, network.MyManager);
             ConcurrentQueue<NetworkTagChangedEventArgs> changes = new ConcurrentQueue<NetworkTagChangedEventArgs>();
             network.tagChanged += (s, e) => changes.Enqueue(e);
 
@@ -62,8 +64,9 @@ namespace NetworkTests
             RfidTag tag = network.GetReader("RR1").GetTagList().Single();
             Assert.Equal(("E004015000000011", "ABCD", 2, 4), (tag.Uid, tag.MemString, tag.AntennaList[0].AntennaNumber, (int)tag.AntennaList[0].RssiValue1));
 
-            File.WriteAllText(State, "M_FPOPENCONNECTOR maxreader=4\nRR1 ip=reader-1\n" + Tag + "57 58 59 5A\n");
-            Wait(() => changes.Any(c => c.Action == TagListAction.TagUpdated && c.Tag.MemString == "WXYZ"));
+            // memory that does not fill its last block is kept
+            File.WriteAllText(State, "M_FPOPENCONNECTOR maxreader=4\nRR1 ip=reader-1\n" + Tag + "57 58 59 5A 5B\n");
+            Wait(() => changes.Any(c => c.Action == TagListAction.TagUpdated && c.Tag.MemString == "WXYZ["));
 
             File.WriteAllText(State, "M_FPOPENCONNECTOR maxreader=4\n");
             Wait(() => network.GetReader("RR1") == null && network.TagList.Count == 0);

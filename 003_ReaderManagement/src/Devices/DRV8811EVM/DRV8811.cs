@@ -1099,9 +1099,9 @@ namespace ReaderManagement.Devices.DRV8811EVM {
             } catch (Exception) { }
 
             lock (requestQueueLock) {
-                // Wakes the sender thread after shutdown. It finds either the remaining requests
-                // or an empty queue. If a request is left, writing it to the closed port throws
-                // and the request is dropped.
+                // Wakes the sender thread after shutdown, and it ends; requests still queued are
+                // dropped.
+                isClosed = true;
                 waitHandle.Set();
             }
         }
@@ -1195,6 +1195,9 @@ namespace ReaderManagement.Devices.DRV8811EVM {
                 // This is a manual-reset event, so it stays signalled and the loop keeps draining
                 // until it finds the queue empty and resets it under the queue lock.
                 waitHandle.WaitOne();
+                if (isClosed) {
+                    return;
+                }
 
                 // currentRequest is shared with the receive handler. It is replaced here without
                 // waiting for the previous reply, so a late reply is parsed by whichever request
@@ -1230,6 +1233,11 @@ namespace ReaderManagement.Devices.DRV8811EVM {
                 // request.
                 lock (awaitResponseLock) {
                     try {
+                        // Bytes left from an earlier reply that was never taken are dropped, so
+                        // they cannot spoil the reply to this request.
+                        lock (receivedData) {
+                            receivedData.Clear();
+                        }
                         SerialPort.Write(currentRequest.Content, 0, currentRequest.Content.Length);
                         AwaitResponse = true;
                     } catch {
@@ -1277,7 +1285,7 @@ namespace ReaderManagement.Devices.DRV8811EVM {
                         lock (receivedData) {
                             // If the parser rejects the bytes, they are kept and accumulate with
                             // later bytes. A reply that is not exactly three bytes will then keep
-                            // failing until a different request is current.
+                            // failing until the next request is written, which clears them.
                             if (currentRequest.ParseResponse(receivedData)) {
                                 receivedData.Clear();
                                 AwaitResponse = false;
@@ -1568,6 +1576,11 @@ namespace ReaderManagement.Devices.DRV8811EVM {
         /// For waiting and sending requests from the queue.
         /// </summary>
         protected ManualResetEvent waitHandle;
+
+        /// <summary>
+        /// Set by CloseSerialPort; the sender thread ends when it sees it.
+        /// </summary>
+        private volatile bool isClosed;
 
         /// <summary>
         /// Request currently being processed

@@ -36,6 +36,7 @@ namespace ReaderManagement.Devices.DRV8811EVM {
         /// </summary>
         /// <param name="filePath">Path where configuration file is located</param>
         public KeyValuePair<bool, BackupErrors> SetConfigFromFile(string filePath) {
+            XmlTextReader textReader = null;
             try {
                 // A missing file returns FileNotFound without touching any setting or queuing any
                 // request.
@@ -43,7 +44,7 @@ namespace ReaderManagement.Devices.DRV8811EVM {
                     return new KeyValuePair<bool, BackupErrors>(false, BackupErrors.FileNotFound);
                 }
 
-                XmlTextReader textReader = new XmlTextReader(filePath);
+                textReader = new XmlTextReader(filePath);
                 // A null XmlResolver stops the reader from resolving external entities or DTDs
                 // while parsing.
                 textReader.XmlResolver = null;
@@ -116,7 +117,8 @@ namespace ReaderManagement.Devices.DRV8811EVM {
                                         break;
                                     case "CurrentVref":
                                         try {
-                                            vRef = Convert.ToDouble(textReader.Value);
+                                            // The file holds a dotted decimal, whatever the culture.
+                                            vRef = Convert.ToDouble(textReader.Value, System.Globalization.CultureInfo.InvariantCulture);
                                             if (vRef < 0.0 || vRef > 2.5) {
                                                 vRef = DEFAULT_CURRENT_VREF;
                                             }
@@ -210,12 +212,13 @@ namespace ReaderManagement.Devices.DRV8811EVM {
                     }
                 }
 
-                // The reader is closed only on the success path, including when no DRV8811Config
-                // element is found. That case still reports success.
+                // The reader is closed on the success path, including when no DRV8811Config
+                // element is found (that case still reports success), and in the catch below.
                 textReader.Close();
                 return new KeyValuePair<bool, BackupErrors>(true, BackupErrors.None);
             }
             catch (Exception) {
+                textReader?.Close();
                 return new KeyValuePair<bool, BackupErrors>(false, BackupErrors.IOException);
             }
         }
