@@ -18,16 +18,16 @@ namespace GarriRio.Tools
                 return false;
             }
 
-            ProcessStartInfo StartInfo = new ProcessStartInfo();
-            StartInfo.CreateNoWindow = false;
-            StartInfo.UseShellExecute = false;
-            StartInfo.FileName = "xcopy";
-            StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            StartInfo.Arguments = $"\"{from}\" \"{to}\" /s /e /h /y /i";
+            ProcessStartInfo startInfo = new ProcessStartInfo();
+            startInfo.CreateNoWindow = false;
+            startInfo.UseShellExecute = false;
+            startInfo.FileName = "xcopy";
+            startInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            startInfo.Arguments = $"\"{from}\" \"{to}\" /s /e /h /y /i";
 
             try
             {
-                using (Process exeProcess = Process.Start(StartInfo))
+                using (Process exeProcess = Process.Start(startInfo))
                 {
                     exeProcess.WaitForExit();
                     if (exeProcess.ExitCode != 0)

@@ -36,7 +36,7 @@ namespace GarriRio.Models.Devices
             Tuple<bool, string, string, string, string> deviceInformation;
             try
             {
-                deviceInformation = await (Device as IComDeviceBTR).GetDeviceInformationAsync();
+                deviceInformation = await AssociatedDevice.GetDeviceInformationAsync();
             }
             catch
             {
@@ -62,8 +62,8 @@ namespace GarriRio.Models.Devices
 
             try
             {
-                DiskDriveModel update;
-                if(!DiskDriveModel.GetAssociatedDrive(await DiskDriveModel.GetDiskDrivesAsync(true), deviceInformation.Item2, out update))
+                DiskDriveModel drive;
+                if(!DiskDriveModel.GetAssociatedDrive(await DiskDriveModel.GetDiskDrivesAsync(true), deviceInformation.Item2, out drive))
                 {
                     NotifyPropertyChanged("DeviceInfo");
                     State = DeviceUpdateStates.GetDriveLetterFailed;
@@ -71,7 +71,7 @@ namespace GarriRio.Models.Devices
                     return;
                 }
 
-                DriveLetter = update.Partitions[0].LogicalDrives[0].DeviceID;
+                DriveLetter = drive.Partitions[0].LogicalDrives[0].DeviceID;
             }
             catch
             {
@@ -98,9 +98,7 @@ namespace GarriRio.Models.Devices
 
         public async override Task<Tuple<bool, UpdateErrors>> ApplyAvailableUpdateAsync(FirmwareInfoModel firmware = null)
         {
-            Tuple<bool, UpdateErrors> retValue = await ApplyAvailableUpdateInternalAsync(firmware);
-
-            return retValue;
+            return await ApplyAvailableUpdateInternalAsync(firmware);
         }
 
         private async Task<Tuple<bool, UpdateErrors>> ApplyAvailableUpdateInternalAsync(FirmwareInfoModel firmware = null)
@@ -176,7 +174,7 @@ namespace GarriRio.Models.Devices
                 }
 
                 IOTools.ExecuteCommandErrorCodes exeErr;
-                if (IOTools.ExecuteCommand(Path.Combine(tempDir, "update.bat"), out exeErr, UpdateManager.processTimeoutMs, out output, out errorOutput, new string[] { DriveLetter }))
+                if (IOTools.ExecuteCommand(Path.Combine(tempDir, Defines.BATCH_FILE_NAME), out exeErr, UpdateManager.processTimeoutMs, out output, out errorOutput, new string[] { DriveLetter }))
                 {
                     IOTools.DeleteFolder(tempDir);
                     return true;
@@ -209,7 +207,7 @@ namespace GarriRio.Models.Devices
 
                 try
                 {
-                    success = await (Device as IComDeviceBTR).RebootDeviceAsync(5000);
+                    success = await AssociatedDevice.RebootDeviceAsync(5000);
                 }
                 catch
                 {

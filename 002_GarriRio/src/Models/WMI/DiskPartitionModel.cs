@@ -11,8 +11,8 @@ namespace GarriRio.Models.WMI
         {
             List<DiskPartitionModel> partitions = new List<DiskPartitionModel>();
 
-            using (ManagementObjectSearcher moc = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskDrive.DeviceID=\"" + diskDriveId?.Replace("\"", "\\\"") + "\"} WHERE AssocClass = Win32_DiskDriveToDiskPartition"))
-            using (ManagementObjectCollection results = moc.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskDrive.DeviceID=\"" + diskDriveId?.Replace("\"", "\\\"") + "\"} WHERE AssocClass = Win32_DiskDriveToDiskPartition"))
+            using (ManagementObjectCollection results = searcher.Get())
             {
                 foreach (ManagementObject mo in results)
                 {

@@ -11,8 +11,8 @@ namespace GarriRio.Models.WMI
         {
             List<LogicalDriveModel> drives = new List<LogicalDriveModel>();
 
-            using (ManagementObjectSearcher moc = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID=\"" + deviceID?.Replace("\"", "\\\"") + "\"} WHERE AssocClass = Win32_LogicalDiskToPartition"))
-            using (ManagementObjectCollection results = moc.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID=\"" + deviceID?.Replace("\"", "\\\"") + "\"} WHERE AssocClass = Win32_LogicalDiskToPartition"))
+            using (ManagementObjectCollection results = searcher.Get())
             {
                 foreach (ManagementObject mo in results)
                 {
