@@ -51,8 +51,8 @@ namespace BTRUpdater.MVVM
                 window = new PopupView();
             }
 
-            PopupWindowViewModel popuViewModel = new PopupWindowViewModel(new LocalizationData(titleKey), content);
-            window.DataContext = popuViewModel;
+            PopupWindowViewModel popupViewModel = new PopupWindowViewModel(new LocalizationData(titleKey), content);
+            window.DataContext = popupViewModel;
 
             // An explicit owner wins over DefaultOwner; with neither, the window has no owner.
             if(owner != null)

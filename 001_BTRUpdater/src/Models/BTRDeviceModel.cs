@@ -52,7 +52,7 @@ namespace BTRUpdater.Models
                 // A 10-second cap, or the timeout passed to the request when that is longer; on
                 // expiry the wrapper is disposed. Completion counts as success whatever the task's
                 // result.
-                var completed =  await Task.WhenAny(task, Task.Delay(Math.Max(timeout, 10000)));
+                var completed = await Task.WhenAny(task, Task.Delay(Math.Max(timeout, 10000)));
 
                 if (completed == task)
                 {

@@ -126,8 +126,8 @@ namespace BTRUpdater.ViewModels
 
             LogModel.Instance.AddMessage("LogMsgUpdateStart", ComDeviceModelBase.GetLogPrefix(PortName));
             // Item1 is the success flag and Item2 the error reason used when it is false.
-            var updateSuccessful = await device.ApplyAvailableUpdateAsync(firmware);
-            if (updateSuccessful.Item1)
+            var updateResult = await device.ApplyAvailableUpdateAsync(firmware);
+            if (updateResult.Item1)
             {
                 LogModel.Instance.AddMessage("LogMsgUpdateOk", ComDeviceModelBase.GetLogPrefix(PortName));
             }
@@ -135,7 +135,7 @@ namespace BTRUpdater.ViewModels
             {
                 LogModel.Instance.AddMessage("LogMsgUpdateError", ComDeviceModelBase.GetLogPrefix(PortName));
                 // Error values without a case here get only the generic error message.
-                switch (updateSuccessful.Item2)
+                switch (updateResult.Item2)
                 {
                     case UpdateErrors.Busy:
                         LogModel.Instance.AddMessage("LogMsgUpdateErrorBusy", ComDeviceModelBase.GetLogPrefix(PortName));

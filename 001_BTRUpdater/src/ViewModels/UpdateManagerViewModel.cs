@@ -98,14 +98,14 @@ namespace BTRUpdater.ViewModels
             if (UpdateManagerModel.Instance.State != UpdateManagerStates.Idle) return;
 
             LogModel.Instance.AddMessage("LogMsgGetFirmwareListStart");
-            var success = await UpdateManagerModel.Instance.UpdateFirmwareList();
-            if (!success.Item1)
+            var result = await UpdateManagerModel.Instance.UpdateFirmwareList();
+            if (!result.Item1)
             {
                 PopupHelper.ShowCustomPopup("PopupTitleError", new MessageViewModel("PopupMsgGetFirmwareListError"));
                 LogModel.Instance.AddMessage("LogMsgGetFirmwareListError");
                 // Item2 gives the reason; a value without a case here gets only the generic error
                 // message.
-                switch (success.Item2)
+                switch (result.Item2)
                 {
                     case UpdateFirmwareListErrors.DownloadError:
                         LogModel.Instance.AddMessage("LogMsgGetFirmwareListErrorDownload");

@@ -19,10 +19,10 @@ namespace BTRUpdater.Models.Log
         private List<string> parameter = new List<string>();
         private Regex parameterRegex = new Regex(@"\[{\d+}\]");
 
-        public LogEntryModel(DateTime timeStamp, LocalizationData message, IEnumerable<string> parameter)
+        public LogEntryModel(DateTime timeStamp, LocalizationData localizationData, IEnumerable<string> parameter)
         {
             TimeStamp = timeStamp;
-            LocData = message;
+            LocData = localizationData;
             this.parameter.AddRange(parameter);
             RefreshMessage();
         }
