@@ -191,30 +191,33 @@ namespace ReaderManagement
         private string currentTestMem;
 
         // event backing fields
-        private EventHandler cg, ck, cl, cq, cu, da, db, dc, dg, dp, dq, eg;
-        private EventHandler<ReadRegisterEventArgs> ch;
-        private EventHandler<ReadConfigRegisterEventArgs> ci, cj;
-        private EventHandler<WriteConfigRegisterEventArgs> cm, cn;
-        private EventHandler<WriteDisplayEventArgs> co, cp;
-        private EventHandler<GetBatteryChargeStateEventArgs> cr;
-        private EventHandler<SetWriteTagToMemoryStateEventArgs> cs, ct;
-        private EventHandler<GetWriteTagToMemoryStateEventArgs> cv;
-        private EventHandler<ReadTagFromMemoryEventArgs> cw, cx;
-        private EventHandler<ReadAllTagsFromMemoryEventArgs> cy, cz;
-        private EventHandler<GetReaderMemorySizeEventArgs> dd;
-        private EventHandler<SetWriteTagToMemoryModeEventArgs> de, df;
-        private EventHandler<GetWriteTagToMemoryModeEventArgs> dh;
-        private EventHandler<SetWritePrepareEventArgs> di, dj;
-        private EventHandler<GetWritePrepareEventArgs> dk, dl;
-        private EventHandler<ClearWritePrepareEventArgs> dm, dn;
-        private EventHandler<GetDeviceTimeEventArgs> dr, ds;
-        private EventHandler<SetDeviceTimeEventArgs> dt, du;
-        private EventHandler<GetOptionFlagEventArgs> dv, dw;
-        private EventHandler<SetOptionFlagEventArgs> dx, dy;
-        private TagStateEventHandler dz, ea, eb, ec;
-        private EventHandler<FillLevelCalibrationEventArgs> ed, ee;
-        private EventHandler<FillLevelEventArgs> ef;
-        private EventHandler<StringEventArgs> eh, ei;
+        private EventHandler readConfigRegisterFailedEvent, writeConfigRegisterFailedEvent, writeConfigRegisterSuccessfulEvent;
+        private EventHandler getBatteryChargeStateFailedEvent, getWriteTagToMemoryStateFailedEvent, getWriteTagToMemoryModeFailedEvent;
+        private EventHandler clearReaderMemoryFailedEvent, clearReaderMemorySuccessfulEvent, getReaderMemorySizeFailedEvent;
+        private EventHandler writePrepareFailedEvent, writePrepareSuccessfulEvent, getFillLevelFailedEvent;
+        private EventHandler<ReadRegisterEventArgs> readConfigRegisterSuccessfulEvent;
+        private EventHandler<ReadConfigRegisterEventArgs> readConfigRegisterFailedAdvEvent, readConfigRegisterSuccessfulAdvEvent;
+        private EventHandler<WriteConfigRegisterEventArgs> writeConfigRegisterFailedAdvEvent, writeConfigRegisterSuccessfulAdvEvent;
+        private EventHandler<WriteDisplayEventArgs> writeDisplaySuccessfulEvent, writeDisplayFailedEvent;
+        private EventHandler<GetBatteryChargeStateEventArgs> getBatteryChargeStateSuccessfulEvent;
+        private EventHandler<SetWriteTagToMemoryStateEventArgs> setWriteTagToMemoryStateFailedEvent, setWriteTagToMemoryStateSuccessfulEvent;
+        private EventHandler<GetWriteTagToMemoryStateEventArgs> getWriteTagToMemoryStateSuccessfulEvent;
+        private EventHandler<ReadTagFromMemoryEventArgs> readTagFromMemoryFailedEvent, readTagFromMemorySuccessfulEvent;
+        private EventHandler<ReadAllTagsFromMemoryEventArgs> readAllTagsFromMemoryFailedEvent, readAllTagsFromMemorySuccessfulEvent;
+        private EventHandler<GetReaderMemorySizeEventArgs> getReaderMemorySizeSuccessfulEvent;
+        private EventHandler<SetWriteTagToMemoryModeEventArgs> setWriteTagToMemoryModeFailedEvent, setWriteTagToMemoryModeSuccessfulEvent;
+        private EventHandler<GetWriteTagToMemoryModeEventArgs> getWriteTagToMemoryModeSuccessfulEvent;
+        private EventHandler<SetWritePrepareEventArgs> setWritePrepareFailedEvent, setWritePrepareSuccessfulEvent;
+        private EventHandler<GetWritePrepareEventArgs> getWritePrepareFailedEvent, getWritePrepareSuccessfulEvent;
+        private EventHandler<ClearWritePrepareEventArgs> clearWritePrepareFailedEvent, clearWritePrepareSuccessfulEvent;
+        private EventHandler<GetDeviceTimeEventArgs> getDeviceTimeFailedEvent, getDeviceTimeSuccessfulEvent;
+        private EventHandler<SetDeviceTimeEventArgs> setDeviceTimeFailedEvent, setDeviceTimeSuccessfulEvent;
+        private EventHandler<GetOptionFlagEventArgs> getOptionFlagFailedEvent, getOptionFlagSuccessfulEvent;
+        private EventHandler<SetOptionFlagEventArgs> setOptionFlagFailedEvent, setOptionFlagSuccessfulEvent;
+        private TagStateEventHandler lockTransponderBlockSuccessfulEvent, lockTransponderBlockFailedEvent, getTransponderLockStateSuccessfulEvent, getTransponderLockStateFailedEvent;
+        private EventHandler<FillLevelCalibrationEventArgs> calibrateSensorSuccessfulEvent, calibrateSensorFailedEvent;
+        private EventHandler<FillLevelEventArgs> getFillLevelSuccessfulEvent;
+        private EventHandler<StringEventArgs> writeNdefSuccessfulEvent, writeNdefFailedEvent;
 
         #endregion
 

@@ -634,9 +634,9 @@ namespace ReaderManagement
         public event EventHandler readConfigRegisterFailed
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { cg += value; }
+            add { readConfigRegisterFailedEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { cg -= value; }
+            remove { readConfigRegisterFailedEvent -= value; }
         }
 
 
@@ -646,9 +646,9 @@ namespace ReaderManagement
         public event EventHandler<ReadRegisterEventArgs> readConfigRegisterSuccessful
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { ch += value; }
+            add { readConfigRegisterSuccessfulEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { ch -= value; }
+            remove { readConfigRegisterSuccessfulEvent -= value; }
         }
 
         /// <summary>
@@ -657,9 +657,9 @@ namespace ReaderManagement
         public event EventHandler<ReadConfigRegisterEventArgs> readConfigRegisterFailedAdv
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { ci += value; }
+            add { readConfigRegisterFailedAdvEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { ci -= value; }
+            remove { readConfigRegisterFailedAdvEvent -= value; }
         }
 
         /// <summary>
@@ -668,9 +668,9 @@ namespace ReaderManagement
         public event EventHandler<ReadConfigRegisterEventArgs> readConfigRegisterSuccessfulAdv
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { cj += value; }
+            add { readConfigRegisterSuccessfulAdvEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { cj -= value; }
+            remove { readConfigRegisterSuccessfulAdvEvent -= value; }
         }
 
         /// <summary>
@@ -738,9 +738,9 @@ namespace ReaderManagement
         public event EventHandler writeConfigRegisterFailed
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { ck += value; }
+            add { writeConfigRegisterFailedEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { ck -= value; }
+            remove { writeConfigRegisterFailedEvent -= value; }
         }
 
         /// <summary>
@@ -749,9 +749,9 @@ namespace ReaderManagement
         public event EventHandler writeConfigRegisterSuccessful
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { cl += value; }
+            add { writeConfigRegisterSuccessfulEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { cl -= value; }
+            remove { writeConfigRegisterSuccessfulEvent -= value; }
         }
 
         /// <summary>
@@ -760,9 +760,9 @@ namespace ReaderManagement
         public event EventHandler<WriteConfigRegisterEventArgs> writeConfigRegisterFailedAdv
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { cm += value; }
+            add { writeConfigRegisterFailedAdvEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { cm -= value; }
+            remove { writeConfigRegisterFailedAdvEvent -= value; }
         }
 
         /// <summary>
@@ -771,9 +771,9 @@ namespace ReaderManagement
         public event EventHandler<WriteConfigRegisterEventArgs> writeConfigRegisterSuccessfulAdv
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { cn += value; }
+            add { writeConfigRegisterSuccessfulAdvEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { cn -= value; }
+            remove { writeConfigRegisterSuccessfulAdvEvent -= value; }
         }
 
         /// <summary>
@@ -987,12 +987,12 @@ namespace ReaderManagement
         {
             if (answer.Equals("OK"))
             {
-                this.TriggerEventInContext<WriteDisplayEventArgs>(co, CurrentRequest.Arguments as WriteDisplayEventArgs);
+                this.TriggerEventInContext<WriteDisplayEventArgs>(writeDisplaySuccessfulEvent, CurrentRequest.Arguments as WriteDisplayEventArgs);
                 waitForConfirmation = RequestType.None;
             }
             else if (answer.StartsWith("ERROR"))
             {
-                this.TriggerEventInContext<WriteDisplayEventArgs>(cp, CurrentRequest.Arguments as WriteDisplayEventArgs);
+                this.TriggerEventInContext<WriteDisplayEventArgs>(writeDisplayFailedEvent, CurrentRequest.Arguments as WriteDisplayEventArgs);
                 waitForConfirmation = RequestType.None;
             }
 
@@ -1004,9 +1004,9 @@ namespace ReaderManagement
         public event EventHandler<WriteDisplayEventArgs> writeDisplaySuccessful
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { co += value; }
+            add { writeDisplaySuccessfulEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { co -= value; }
+            remove { writeDisplaySuccessfulEvent -= value; }
         }
 
         /// <summary>
@@ -1015,9 +1015,9 @@ namespace ReaderManagement
         public event EventHandler<WriteDisplayEventArgs> writeDisplayFailed
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { cp += value; }
+            add { writeDisplayFailedEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { cp -= value; }
+            remove { writeDisplayFailedEvent -= value; }
         }
 
         /// <summary>
@@ -1172,9 +1172,9 @@ namespace ReaderManagement
         public event EventHandler getBatteryChargeStateFailed
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { cq += value; }
+            add { getBatteryChargeStateFailedEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { cq -= value; }
+            remove { getBatteryChargeStateFailedEvent -= value; }
         }
 
         /// <summary>
@@ -1183,9 +1183,9 @@ namespace ReaderManagement
         public event EventHandler<GetBatteryChargeStateEventArgs> getBatteryChargeStateSuccessful
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { cr += value; }
+            add { getBatteryChargeStateSuccessfulEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { cr -= value; }
+            remove { getBatteryChargeStateSuccessfulEvent -= value; }
         }
 
         private void ParseGetBatteryChargeStateAnswer(string line)
@@ -1206,11 +1206,11 @@ namespace ReaderManagement
             {
                 if ((CurrentRequest.Parameters[0] as GetBatteryChargeStateEventArgs).IsCharging != null)
                 {
-                    this.TriggerEventInContext<GetBatteryChargeStateEventArgs>(cr, CurrentRequest.Parameters[0] as GetBatteryChargeStateEventArgs);
+                    this.TriggerEventInContext<GetBatteryChargeStateEventArgs>(getBatteryChargeStateSuccessfulEvent, CurrentRequest.Parameters[0] as GetBatteryChargeStateEventArgs);
                 }
                 else
                 {
-                    TriggerEventInGuiContext(cq);
+                    TriggerEventInGuiContext(getBatteryChargeStateFailedEvent);
                 }
                 // Clearing waitForConfirmation ends the current request on both OK and ERROR.
                 // Other lines leave it waiting.
@@ -1218,7 +1218,7 @@ namespace ReaderManagement
             }
             else if (line.StartsWith("ERROR"))
             {
-                TriggerEventInGuiContext(cq);
+                TriggerEventInGuiContext(getBatteryChargeStateFailedEvent);
                 waitForConfirmation = RequestType.None;
             }
         }
@@ -1248,9 +1248,9 @@ namespace ReaderManagement
         public event EventHandler<SetWriteTagToMemoryStateEventArgs> setWriteTagToMemoryStateFailed
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { cs += value; }
+            add { setWriteTagToMemoryStateFailedEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { cs -= value; }
+            remove { setWriteTagToMemoryStateFailedEvent -= value; }
         }
 
         /// <summary>
@@ -1259,22 +1259,22 @@ namespace ReaderManagement
         public event EventHandler<SetWriteTagToMemoryStateEventArgs> setWriteTagToMemoryStateSuccessful
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { ct += value; }
+            add { setWriteTagToMemoryStateSuccessfulEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { ct -= value; }
+            remove { setWriteTagToMemoryStateSuccessfulEvent -= value; }
         }
 
         private void ParseSetWriteTagToMemoryStateAnswer(string line)
         {
             if (line.Equals("OK"))
             {
-                this.TriggerEventInContext<SetWriteTagToMemoryStateEventArgs>(ct, CurrentRequest.Parameters[0] as SetWriteTagToMemoryStateEventArgs);
+                this.TriggerEventInContext<SetWriteTagToMemoryStateEventArgs>(setWriteTagToMemoryStateSuccessfulEvent, CurrentRequest.Parameters[0] as SetWriteTagToMemoryStateEventArgs);
                 waitForConfirmation = RequestType.None;
             }
             else if (line.StartsWith("ERROR"))
             {
 
-                this.TriggerEventInContext<SetWriteTagToMemoryStateEventArgs>(cs, CurrentRequest.Parameters[0] as SetWriteTagToMemoryStateEventArgs);
+                this.TriggerEventInContext<SetWriteTagToMemoryStateEventArgs>(setWriteTagToMemoryStateFailedEvent, CurrentRequest.Parameters[0] as SetWriteTagToMemoryStateEventArgs);
                 waitForConfirmation = RequestType.None;
             }
 

@@ -9,91 +9,91 @@ namespace ReaderManagement {
         /// <summary> This event is triggered when the option flag could not be set. </summary>
         public event EventHandler<SetOptionFlagEventArgs> setOptionFlagFailed {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { dx += value; }
+            add { setOptionFlagFailedEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { dx -= value; }
+            remove { setOptionFlagFailedEvent -= value; }
         }
         /// <summary> This event is triggered when the option flag was set successfully. </summary>
         public event EventHandler<SetOptionFlagEventArgs> setOptionFlagSuccessful {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { dy += value; }
+            add { setOptionFlagSuccessfulEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { dy -= value; }
+            remove { setOptionFlagSuccessfulEvent -= value; }
         }
 
         /// <summary> This event is triggered when a block was locked successfully. </summary>
         public event TagStateEventHandler lockTransponderBlockSuccessful {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { dz += value; }
+            add { lockTransponderBlockSuccessfulEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { dz -= value; }
+            remove { lockTransponderBlockSuccessfulEvent -= value; }
         }
         /// <summary> This event is triggered when a block could not be locked. </summary>
         public event TagStateEventHandler lockTransponderBlockFailed {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { ea += value; }
+            add { lockTransponderBlockFailedEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { ea -= value; }
+            remove { lockTransponderBlockFailedEvent -= value; }
         }
 
         /// <summary> This event is triggered when the lock state of a block could be determined. </summary>
         public event TagStateEventHandler getTransponderLockStateSuccessful {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { eb += value; }
+            add { getTransponderLockStateSuccessfulEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { eb -= value; }
+            remove { getTransponderLockStateSuccessfulEvent -= value; }
         }
         /// <summary> This event is triggered when the lock state of a block could not be determined. </summary>
         public event TagStateEventHandler getTransponderLockStateFailed {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { ec += value; }
+            add { getTransponderLockStateFailedEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { ec -= value; }
+            remove { getTransponderLockStateFailedEvent -= value; }
         }
 
         /// <summary> This event is triggered when a new calibration procedure was initialized. </summary>
         public event EventHandler<FillLevelCalibrationEventArgs> CalibrateSensorSuccessful {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { ed += value; }
+            add { calibrateSensorSuccessfulEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { ed -= value; }
+            remove { calibrateSensorSuccessfulEvent -= value; }
         }
         /// <summary> This event is triggered when a new calibration procedure could not be initialized. </summary>
         public event EventHandler<FillLevelCalibrationEventArgs> CalibrateSensorFailed {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { ee += value; }
+            add { calibrateSensorFailedEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { ee -= value; }
+            remove { calibrateSensorFailedEvent -= value; }
         }
 
         /// <summary> This event is triggered when the sensor's fill level could be determined. </summary>
         public event EventHandler<FillLevelEventArgs> GetFillLevelSuccessful {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { ef += value; }
+            add { getFillLevelSuccessfulEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { ef -= value; }
+            remove { getFillLevelSuccessfulEvent -= value; }
         }
         /// <summary> This event is triggered when the sensor's fill level could not be determined. </summary>
         public event EventHandler GetFillLevelFailed {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { eg += value; }
+            add { getFillLevelFailedEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { eg -= value; }
+            remove { getFillLevelFailedEvent -= value; }
         }
 
         /// <summary> This event is triggered when a NDEF write request finishes successfully. </summary>
         public event EventHandler<StringEventArgs> WriteNdefSuccessful {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { eh += value; }
+            add { writeNdefSuccessfulEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { eh -= value; }
+            remove { writeNdefSuccessfulEvent -= value; }
         }
         /// <summary> This event is triggered when a NDEF write request could not be carried out. </summary>
         public event EventHandler<StringEventArgs> WriteNdefFailed {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { ei += value; }
+            add { writeNdefFailedEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { ei -= value; }
+            remove { writeNdefFailedEvent -= value; }
         }
 
         #region "AT+OPTIONFLAG" Parsing
@@ -106,15 +106,15 @@ namespace ReaderManagement {
             }
             if (line.Equals("OK")) {
                 if ((CurrentRequest.Parameters[0] as GetOptionFlagEventArgs).IsSet != null) {
-                    TriggerEventInContext<GetOptionFlagEventArgs>(dw, CurrentRequest.Parameters[0] as GetOptionFlagEventArgs);
+                    TriggerEventInContext<GetOptionFlagEventArgs>(getOptionFlagSuccessfulEvent, CurrentRequest.Parameters[0] as GetOptionFlagEventArgs);
                 }
                 else {
-                    TriggerEventInContext<GetOptionFlagEventArgs>(dv, CurrentRequest.Parameters[0] as GetOptionFlagEventArgs);
+                    TriggerEventInContext<GetOptionFlagEventArgs>(getOptionFlagFailedEvent, CurrentRequest.Parameters[0] as GetOptionFlagEventArgs);
                 }
                 waitForConfirmation = RequestType.None;
             }
             else if (line.StartsWith("ERROR")) {
-                TriggerEventInContext<GetOptionFlagEventArgs>(dv, CurrentRequest.Parameters[0] as GetOptionFlagEventArgs);
+                TriggerEventInContext<GetOptionFlagEventArgs>(getOptionFlagFailedEvent, CurrentRequest.Parameters[0] as GetOptionFlagEventArgs);
                 waitForConfirmation = RequestType.None;
             }
         }
@@ -133,11 +133,11 @@ namespace ReaderManagement {
         /// <param name="line">The response to parse.</param>
         private void ParseSetOptionFlagAnswer(string line) {
             if (line.Equals("OK")) {
-                TriggerEventInContext<SetOptionFlagEventArgs>(dy, CurrentRequest.Parameters[0] as SetOptionFlagEventArgs);
+                TriggerEventInContext<SetOptionFlagEventArgs>(setOptionFlagSuccessfulEvent, CurrentRequest.Parameters[0] as SetOptionFlagEventArgs);
                 waitForConfirmation = RequestType.None;
             }
             else if (line.StartsWith("ERROR")) {
-                TriggerEventInContext<SetOptionFlagEventArgs>(dx, CurrentRequest.Parameters[0] as SetOptionFlagEventArgs);
+                TriggerEventInContext<SetOptionFlagEventArgs>(setOptionFlagFailedEvent, CurrentRequest.Parameters[0] as SetOptionFlagEventArgs);
                 waitForConfirmation = RequestType.None;
             }
         }
@@ -205,8 +205,8 @@ namespace ReaderManagement {
         /// <param name="e">The event to trigger.</param>
         /// <remarks>The current SynchronizationContext will be captured.</remarks>
         protected virtual void OnLockTransponderBlockSuccessful(TagStateEventArgs e) {
-            if (dz != null) {
-                guiSynchContext.Post(innerArgs => { dz?.Invoke(this, e); }, e);
+            if (lockTransponderBlockSuccessfulEvent != null) {
+                guiSynchContext.Post(innerArgs => { lockTransponderBlockSuccessfulEvent?.Invoke(this, e); }, e);
             }
         }
 
@@ -214,8 +214,8 @@ namespace ReaderManagement {
         /// <param name="e">The event to trigger.</param>
         /// <remarks>The current SynchronizationContext will be captured.</remarks>
         protected virtual void OnLockTransponderBlockFailed(TagStateEventArgs e) {
-            if (ea != null) {
-                guiSynchContext.Post(innerArgs => { ea?.Invoke(this, e); }, e);
+            if (lockTransponderBlockFailedEvent != null) {
+                guiSynchContext.Post(innerArgs => { lockTransponderBlockFailedEvent?.Invoke(this, e); }, e);
             }
         }
         #endregion
@@ -259,8 +259,8 @@ namespace ReaderManagement {
         /// <param name="e">The event to trigger.</param>
         /// <remarks>The current SynchronizationContext will be captured.</remarks>
         protected virtual void OnGetTransponderLockStateSuccessful(TagStateEventArgs e) {
-            if (eb != null) {
-                guiSynchContext.Post(innerArgs => { eb?.Invoke(this, e); }, e);
+            if (getTransponderLockStateSuccessfulEvent != null) {
+                guiSynchContext.Post(innerArgs => { getTransponderLockStateSuccessfulEvent?.Invoke(this, e); }, e);
             }
         }
 
@@ -268,8 +268,8 @@ namespace ReaderManagement {
         /// <param name="e">The event to trigger.</param>
         /// <remarks>The current SynchronizationContext will be captured.</remarks>
         protected virtual void OnGetTransponderLockStateFailed(TagStateEventArgs e) {
-            if (ec != null) {
-                guiSynchContext.Post(innerArgs => { ec?.Invoke(this, e); }, e);
+            if (getTransponderLockStateFailedEvent != null) {
+                guiSynchContext.Post(innerArgs => { getTransponderLockStateFailedEvent?.Invoke(this, e); }, e);
             }
         }       
         #endregion
@@ -300,14 +300,14 @@ namespace ReaderManagement {
         /// <param name="e">The event to trigger.</param>
         /// <remarks>The current SynchronizationContext will be captured.</remarks>
         protected virtual void OnCalibrateSensorSuccessful(FillLevelCalibrationEventArgs e) {
-            TriggerEventInContext<FillLevelCalibrationEventArgs>(ed, e);
+            TriggerEventInContext<FillLevelCalibrationEventArgs>(calibrateSensorSuccessfulEvent, e);
         }
 
         /// <summary> Triggers an event in the context of the GUI.
         /// <param name="e">The event to trigger.</param>
         /// <remarks>The current SynchronizationContext will be captured.</remarks>
         protected virtual void OnCalibrateSensorFailed(FillLevelCalibrationEventArgs e) {
-            TriggerEventInContext<FillLevelCalibrationEventArgs>(ee, e);
+            TriggerEventInContext<FillLevelCalibrationEventArgs>(calibrateSensorFailedEvent, e);
         }
         #endregion
 
@@ -355,13 +355,13 @@ namespace ReaderManagement {
         /// <param name="e">The event to trigger.</param>
         /// <remarks>The current SynchronizationContext will be captured.</remarks>
         protected virtual void OnGetFillLevelSuccessful(FillLevelEventArgs e) {
-            TriggerEventInContext<FillLevelEventArgs>(ef, e);
+            TriggerEventInContext<FillLevelEventArgs>(getFillLevelSuccessfulEvent, e);
         }
 
         /// <summary> Triggers an event in the context of the GUI.
         /// <remarks>The current SynchronizationContext will be captured.</remarks>
         protected virtual void OnGetFillLevelFailed() {
-            TriggerEventInGuiContext(eg);
+            TriggerEventInGuiContext(getFillLevelFailedEvent);
         }
         #endregion
 
@@ -419,14 +419,14 @@ namespace ReaderManagement {
         /// <param name="uid">The writes transponder's uid.</param>
         /// <remarks>The current SynchronizationContext will be captured.</remarks>
         protected virtual void OnWriteNdefSuccessful(string uid) {
-            TriggerEventInContext<StringEventArgs>(eh, new StringEventArgs(uid));
+            TriggerEventInContext<StringEventArgs>(writeNdefSuccessfulEvent, new StringEventArgs(uid));
         }
 
         /// <summary> Triggers an event in the context of the GUI.
         /// <param name="uid">The writes transponder's uid.</param>
         /// <remarks>The current SynchronizationContext will be captured.</remarks>
         protected virtual void OnWriteNdefFailed(string uid) {
-            TriggerEventInContext<StringEventArgs>(ei, new StringEventArgs(uid));
+            TriggerEventInContext<StringEventArgs>(writeNdefFailedEvent, new StringEventArgs(uid));
         }
         #endregion
 

@@ -88,16 +88,16 @@ namespace ReaderManagement
                 case RequestType.WriteConfigRegister:
                     if (success)
                     {
-                        TriggerEventInGuiContext(cl);
+                        TriggerEventInGuiContext(writeConfigRegisterSuccessfulEvent);
                         // Reads the event args from CurrentRequest.Parameters[0], so the request
                         // must have been queued with that argument in the first slot; a different
                         // type there yields null args.
-                        TriggerEventInContext(cn, CurrentRequest.Parameters[0] as WriteConfigRegisterEventArgs);
+                        TriggerEventInContext(writeConfigRegisterSuccessfulAdvEvent, CurrentRequest.Parameters[0] as WriteConfigRegisterEventArgs);
                     }
                     else
                     {
-                        TriggerEventInGuiContext(ck);
-                        TriggerEventInContext(cm, CurrentRequest.Parameters[0] as WriteConfigRegisterEventArgs);
+                        TriggerEventInGuiContext(writeConfigRegisterFailedEvent);
+                        TriggerEventInContext(writeConfigRegisterFailedAdvEvent, CurrentRequest.Parameters[0] as WriteConfigRegisterEventArgs);
                     }
                     break;
 
@@ -105,8 +105,8 @@ namespace ReaderManagement
                 case RequestType.ReadConfigRegister:
                     if (!success)
                     {
-                        TriggerEventInGuiContext(cg);
-                        TriggerEventInContext(ci, new ReadConfigRegisterEventArgs()
+                        TriggerEventInGuiContext(readConfigRegisterFailedEvent);
+                        TriggerEventInContext(readConfigRegisterFailedAdvEvent, new ReadConfigRegisterEventArgs()
                         {
                             Identifier = CurrentRequest.Identifier
                         });
@@ -155,7 +155,7 @@ namespace ReaderManagement
                     break;
                 case RequestType.GetBatteryChargeState:
                     // Raised for both outcomes; the handler cannot tell success from failure.
-                    TriggerEventInGuiContext(cq);
+                    TriggerEventInGuiContext(getBatteryChargeStateFailedEvent);
                     break;
                 case RequestType.ChangeBatteryChargeCurrent:
                     if (success) OnChangeBatteryCurrentSuccessful();
@@ -241,56 +241,56 @@ namespace ReaderManagement
                 case RequestType.SetWriteTagToMemoryState:
                     // These cases take their args from the params array passed in, not from
                     // CurrentRequest, so the caller must supply them as the first parameter.
-                    TriggerEventInContext(cs, parameters[0] as SetWriteTagToMemoryStateEventArgs);
+                    TriggerEventInContext(setWriteTagToMemoryStateFailedEvent, parameters[0] as SetWriteTagToMemoryStateEventArgs);
                     break;
                 case RequestType.GetWriteTagToMemoryState:
-                    TriggerEventInGuiContext(cu);
+                    TriggerEventInGuiContext(getWriteTagToMemoryStateFailedEvent);
                     break;
                 case RequestType.ReadTagFromMemory:
-                    TriggerEventInContext(cw, parameters[0] as ReadTagFromMemoryEventArgs);
+                    TriggerEventInContext(readTagFromMemoryFailedEvent, parameters[0] as ReadTagFromMemoryEventArgs);
                     break;
                 case RequestType.ReadAllTagsFromMemory:
-                    TriggerEventInContext(cy, CurrentRequest.Parameters[0] as ReadAllTagsFromMemoryEventArgs);
+                    TriggerEventInContext(readAllTagsFromMemoryFailedEvent, CurrentRequest.Parameters[0] as ReadAllTagsFromMemoryEventArgs);
                     break;
                 case RequestType.ClearReaderMemory:
-                    TriggerEventInGuiContext(da);
+                    TriggerEventInGuiContext(clearReaderMemoryFailedEvent);
                     break;
                 case RequestType.GetReaderMemorySize:
-                    TriggerEventInGuiContext(dc);
+                    TriggerEventInGuiContext(getReaderMemorySizeFailedEvent);
                     break;
                 case RequestType.SetWriteTagToMemoryMode:
-                    TriggerEventInContext(de, parameters[0] as SetWriteTagToMemoryModeEventArgs);
+                    TriggerEventInContext(setWriteTagToMemoryModeFailedEvent, parameters[0] as SetWriteTagToMemoryModeEventArgs);
                     break;
                 case RequestType.GetWriteTagToMemoryMode:
-                    TriggerEventInGuiContext(dg);
+                    TriggerEventInGuiContext(getWriteTagToMemoryModeFailedEvent);
                     break;
                 case RequestType.SetWritePrepare:
-                    TriggerEventInContext(di, parameters[0] as SetWritePrepareEventArgs);
+                    TriggerEventInContext(setWritePrepareFailedEvent, parameters[0] as SetWritePrepareEventArgs);
                     break;
                 case RequestType.GetWritePrepare:
-                    TriggerEventInContext(dk, CurrentRequest.Parameters[0] as GetWritePrepareEventArgs);
+                    TriggerEventInContext(getWritePrepareFailedEvent, CurrentRequest.Parameters[0] as GetWritePrepareEventArgs);
                     break;
                 case RequestType.ClearWritePrepare:
-                    TriggerEventInContext(dm, CurrentRequest.Parameters[0] as ClearWritePrepareEventArgs);
+                    TriggerEventInContext(clearWritePrepareFailedEvent, CurrentRequest.Parameters[0] as ClearWritePrepareEventArgs);
                     break;
                 case RequestType.WritePrepare:
-                    TriggerEventInGuiContext(dp);
+                    TriggerEventInGuiContext(writePrepareFailedEvent);
                     break;
 
                 case RequestType.GetDeviceTime:
-                    TriggerEventInContext(dr, CurrentRequest.Parameters[0] as GetDeviceTimeEventArgs);
+                    TriggerEventInContext(getDeviceTimeFailedEvent, CurrentRequest.Parameters[0] as GetDeviceTimeEventArgs);
                     break;
                 case RequestType.SetDeviceTime:
-                    TriggerEventInContext(dt, CurrentRequest.Parameters[0] as SetDeviceTimeEventArgs);
+                    TriggerEventInContext(setDeviceTimeFailedEvent, CurrentRequest.Parameters[0] as SetDeviceTimeEventArgs);
                     break;
                 case RequestType.SetOptionFlag:
-                    TriggerEventInContext(dx, CurrentRequest.Parameters[0] as SetOptionFlagEventArgs);
+                    TriggerEventInContext(setOptionFlagFailedEvent, CurrentRequest.Parameters[0] as SetOptionFlagEventArgs);
                     break;
                 case RequestType.GetOptionFlag:
-                    TriggerEventInContext(dv, CurrentRequest.Parameters[0] as GetOptionFlagEventArgs);
+                    TriggerEventInContext(getOptionFlagFailedEvent, CurrentRequest.Parameters[0] as GetOptionFlagEventArgs);
                     break;
                 case RequestType.WriteDisplay:
-                    TriggerEventInContext(cp, CurrentRequest.Arguments as WriteDisplayEventArgs);
+                    TriggerEventInContext(writeDisplayFailedEvent, CurrentRequest.Arguments as WriteDisplayEventArgs);
                     break;
             }
         }

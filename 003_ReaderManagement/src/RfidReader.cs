@@ -727,9 +727,9 @@ namespace ReaderManagement
                 {
                     OnSwitchModeFailed();
                 }
-                TriggerEventInGuiContext(cg);
+                TriggerEventInGuiContext(readConfigRegisterFailedEvent);
                 // Each ERROR raises these events, even when more answers are still expected.
-                TriggerEventInContext(ci, new ReadConfigRegisterEventArgs() { Identifier = CurrentRequest.Identifier });
+                TriggerEventInContext(readConfigRegisterFailedAdvEvent, new ReadConfigRegisterEventArgs() { Identifier = CurrentRequest.Identifier });
                 return;
             }
 
@@ -745,8 +745,8 @@ namespace ReaderManagement
                     byte value = Convert.ToByte(match.Value.Substring(match.Value.IndexOf(':') + 1, 2), 16);
 
                     ConfigRegisterContent[reg] = value;
-                    TriggerEventInContext(ch, new ReadRegisterEventArgs(true, reg, ConfigRegisterContent[reg]));
-                    TriggerEventInContext(cj, new ReadConfigRegisterEventArgs() { Register = reg, Value = value, Identifier = CurrentRequest.Identifier });
+                    TriggerEventInContext(readConfigRegisterSuccessfulEvent, new ReadRegisterEventArgs(true, reg, ConfigRegisterContent[reg]));
+                    TriggerEventInContext(readConfigRegisterSuccessfulAdvEvent, new ReadConfigRegisterEventArgs() { Register = reg, Value = value, Identifier = CurrentRequest.Identifier });
                     
                     // In switch mode, the switch to HID happens after the value has been stored
                     // and the events raised. This runs once for each value line.
@@ -774,10 +774,10 @@ namespace ReaderManagement
                     SwitchModeToHID();
                 }
 
-                TriggerEventInGuiContext(cl);
+                TriggerEventInGuiContext(writeConfigRegisterSuccessfulEvent);
                 // The events take their arguments from the first parameter of the current request.
                 // If that parameter is not a WriteConfigRegisterEventArgs, they get null.
-                TriggerEventInContext(cn, CurrentRequest.Parameters[0] as WriteConfigRegisterEventArgs);
+                TriggerEventInContext(writeConfigRegisterSuccessfulAdvEvent, CurrentRequest.Parameters[0] as WriteConfigRegisterEventArgs);
                 return;
             }
 
@@ -788,8 +788,8 @@ namespace ReaderManagement
                 {
                     OnSwitchModeFailed();
                 }
-                TriggerEventInGuiContext(ck);
-                TriggerEventInContext(cm, CurrentRequest.Parameters[0] as WriteConfigRegisterEventArgs);
+                TriggerEventInGuiContext(writeConfigRegisterFailedEvent);
+                TriggerEventInContext(writeConfigRegisterFailedAdvEvent, CurrentRequest.Parameters[0] as WriteConfigRegisterEventArgs);
             }
         }
 

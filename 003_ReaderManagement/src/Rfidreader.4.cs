@@ -13,11 +13,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.cu += value;
+                this.getWriteTagToMemoryStateFailedEvent += value;
             }
             remove
             {
-                this.cu -= value;
+                this.getWriteTagToMemoryStateFailedEvent -= value;
             }
         }
 
@@ -25,11 +25,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.cv += value;
+                this.getWriteTagToMemoryStateSuccessfulEvent += value;
             }
             remove
             {
-                this.cv -= value;
+                this.getWriteTagToMemoryStateSuccessfulEvent -= value;
             }
         }
 
@@ -52,14 +52,14 @@ namespace ReaderManagement
             {
                 if ((CurrentRequest.Parameters[0] as GetWriteTagToMemoryStateEventArgs).Enable.HasValue)
                 {
-                    TriggerEventInContext<GetWriteTagToMemoryStateEventArgs>(cv, CurrentRequest.Parameters[0] as GetWriteTagToMemoryStateEventArgs);
+                    TriggerEventInContext<GetWriteTagToMemoryStateEventArgs>(getWriteTagToMemoryStateSuccessfulEvent, CurrentRequest.Parameters[0] as GetWriteTagToMemoryStateEventArgs);
                     waitForConfirmation = RequestType.None;
                 }
             }
             else if (line.StartsWith("ERROR"))
             {
                 // The failure event carries no args, unlike the success event.
-                TriggerEventInGuiContext(cu);
+                TriggerEventInGuiContext(getWriteTagToMemoryStateFailedEvent);
 
                 waitForConfirmation = RequestType.None;
             }
@@ -88,11 +88,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.cw += value;
+                this.readTagFromMemoryFailedEvent += value;
             }
             remove
             {
-                this.cw -= value;
+                this.readTagFromMemoryFailedEvent -= value;
             }
         }
 
@@ -100,11 +100,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.cx += value;
+                this.readTagFromMemorySuccessfulEvent += value;
             }
             remove
             {
-                this.cx -= value;
+                this.readTagFromMemorySuccessfulEvent -= value;
             }
         }
 
@@ -114,12 +114,12 @@ namespace ReaderManagement
             // request was built, and ends the wait. Data lines are not parsed.
             if (line.Equals("OK"))
             {
-                TriggerEventInContext<ReadTagFromMemoryEventArgs>(cx, CurrentRequest.Parameters[0] as ReadTagFromMemoryEventArgs);
+                TriggerEventInContext<ReadTagFromMemoryEventArgs>(readTagFromMemorySuccessfulEvent, CurrentRequest.Parameters[0] as ReadTagFromMemoryEventArgs);
                 waitForConfirmation = RequestType.None;
             }
             else if (line.StartsWith("ERROR"))
             {
-                TriggerEventInContext<ReadTagFromMemoryEventArgs>(cw, CurrentRequest.Parameters[0] as ReadTagFromMemoryEventArgs);
+                TriggerEventInContext<ReadTagFromMemoryEventArgs>(readTagFromMemoryFailedEvent, CurrentRequest.Parameters[0] as ReadTagFromMemoryEventArgs);
                 waitForConfirmation = RequestType.None;
             }
         }
@@ -163,11 +163,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.cy += value;
+                this.readAllTagsFromMemoryFailedEvent += value;
             }
             remove
             {
-                this.cy -= value;
+                this.readAllTagsFromMemoryFailedEvent -= value;
             }
         }
 
@@ -175,11 +175,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.cz += value;
+                this.readAllTagsFromMemorySuccessfulEvent += value;
             }
             remove
             {
-                this.cz -= value;
+                this.readAllTagsFromMemorySuccessfulEvent -= value;
             }
         }
 
@@ -239,14 +239,14 @@ namespace ReaderManagement
                 }
                 else
                 {
-                    TriggerEventInContext<ReadAllTagsFromMemoryEventArgs>(cz, CurrentRequest.Parameters[0] as ReadAllTagsFromMemoryEventArgs);
+                    TriggerEventInContext<ReadAllTagsFromMemoryEventArgs>(readAllTagsFromMemorySuccessfulEvent, CurrentRequest.Parameters[0] as ReadAllTagsFromMemoryEventArgs);
                     
                     waitForConfirmation = RequestType.None;
                 }
             }
             else if (line.StartsWith("ERROR"))
             {
-                TriggerEventInContext<ReadAllTagsFromMemoryEventArgs>(cy, CurrentRequest.Parameters[0] as ReadAllTagsFromMemoryEventArgs);
+                TriggerEventInContext<ReadAllTagsFromMemoryEventArgs>(readAllTagsFromMemoryFailedEvent, CurrentRequest.Parameters[0] as ReadAllTagsFromMemoryEventArgs);
                 waitForConfirmation = RequestType.None;
             }
         }
@@ -270,11 +270,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.da += value;
+                this.clearReaderMemoryFailedEvent += value;
             }
             remove
             {
-                this.da -= value;
+                this.clearReaderMemoryFailedEvent -= value;
             }
         }
 
@@ -282,11 +282,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.db += value;
+                this.clearReaderMemorySuccessfulEvent += value;
             }
             remove
             {
-                this.db -= value;
+                this.clearReaderMemorySuccessfulEvent -= value;
             }
         }
 
@@ -295,12 +295,12 @@ namespace ReaderManagement
             if (line.Equals("OK"))
             {
                 // These events carry no args, because the request queued no parameters.
-                TriggerEventInGuiContext(db);
+                TriggerEventInGuiContext(clearReaderMemorySuccessfulEvent);
                 waitForConfirmation = RequestType.None;
             }
             else if (line.StartsWith("ERROR"))
             {
-                TriggerEventInGuiContext(da);
+                TriggerEventInGuiContext(clearReaderMemoryFailedEvent);
                 waitForConfirmation = RequestType.None;
             }
         }
@@ -327,11 +327,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.dc += value;
+                this.getReaderMemorySizeFailedEvent += value;
             }
             remove
             {
-                this.dc -= value;
+                this.getReaderMemorySizeFailedEvent -= value;
             }
         }
 
@@ -339,11 +339,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.dd += value;
+                this.getReaderMemorySizeSuccessfulEvent += value;
             }
             remove
             {
-                this.dd -= value;
+                this.getReaderMemorySizeSuccessfulEvent -= value;
             }
         }
 
@@ -377,13 +377,13 @@ namespace ReaderManagement
                 // leaves the request pending.
                 if ((CurrentRequest.Parameters[0] as GetReaderMemorySizeEventArgs).InternalMemoryTotal != null)
                 {
-                    TriggerEventInContext<GetReaderMemorySizeEventArgs>(dd, CurrentRequest.Parameters[0] as GetReaderMemorySizeEventArgs);
+                    TriggerEventInContext<GetReaderMemorySizeEventArgs>(getReaderMemorySizeSuccessfulEvent, CurrentRequest.Parameters[0] as GetReaderMemorySizeEventArgs);
                     waitForConfirmation = RequestType.None;
                 }
             }
             else if (line.StartsWith("ERROR"))
             {
-                TriggerEventInGuiContext(dc);
+                TriggerEventInGuiContext(getReaderMemorySizeFailedEvent);
 
                 waitForConfirmation = RequestType.None;
             }
@@ -410,11 +410,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.de += value;
+                this.setWriteTagToMemoryModeFailedEvent += value;
             }
             remove
             {
-                this.de -= value;
+                this.setWriteTagToMemoryModeFailedEvent -= value;
             }
         }
 
@@ -422,11 +422,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.df += value;
+                this.setWriteTagToMemoryModeSuccessfulEvent += value;
             }
             remove
             {
-                this.df -= value;
+                this.setWriteTagToMemoryModeSuccessfulEvent -= value;
             }
         }
 
@@ -434,12 +434,12 @@ namespace ReaderManagement
         {
             if (line.Equals("OK"))
             {
-                TriggerEventInContext<SetWriteTagToMemoryModeEventArgs>(df, CurrentRequest.Parameters[0] as SetWriteTagToMemoryModeEventArgs);
+                TriggerEventInContext<SetWriteTagToMemoryModeEventArgs>(setWriteTagToMemoryModeSuccessfulEvent, CurrentRequest.Parameters[0] as SetWriteTagToMemoryModeEventArgs);
                 waitForConfirmation = RequestType.None;
             }
             else if (line.StartsWith("ERROR"))
             {
-                TriggerEventInContext<SetWriteTagToMemoryModeEventArgs>(de, CurrentRequest.Parameters[0] as SetWriteTagToMemoryModeEventArgs);
+                TriggerEventInContext<SetWriteTagToMemoryModeEventArgs>(setWriteTagToMemoryModeFailedEvent, CurrentRequest.Parameters[0] as SetWriteTagToMemoryModeEventArgs);
                 waitForConfirmation = RequestType.None;
             }
         }
@@ -463,11 +463,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.dg += value;
+                this.getWriteTagToMemoryModeFailedEvent += value;
             }
             remove
             {
-                this.dg -= value;
+                this.getWriteTagToMemoryModeFailedEvent -= value;
             }
         }
 
@@ -475,11 +475,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.dh += value;
+                this.getWriteTagToMemoryModeSuccessfulEvent += value;
             }
             remove
             {
-                this.dh -= value;
+                this.getWriteTagToMemoryModeSuccessfulEvent -= value;
             }
         }
 
@@ -500,13 +500,13 @@ namespace ReaderManagement
             {
                 if ((CurrentRequest.Parameters[0] as GetWriteTagToMemoryModeEventArgs).Mode.HasValue)
                 {
-                    TriggerEventInContext<GetWriteTagToMemoryModeEventArgs>(dh, CurrentRequest.Parameters[0] as GetWriteTagToMemoryModeEventArgs);
+                    TriggerEventInContext<GetWriteTagToMemoryModeEventArgs>(getWriteTagToMemoryModeSuccessfulEvent, CurrentRequest.Parameters[0] as GetWriteTagToMemoryModeEventArgs);
                     waitForConfirmation = RequestType.None;
                 }
             }
             else if (line.StartsWith("ERROR"))
             {
-                TriggerEventInGuiContext(dg);
+                TriggerEventInGuiContext(getWriteTagToMemoryModeFailedEvent);
 
                 waitForConfirmation = RequestType.None;
             }
@@ -543,11 +543,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.di += value;
+                this.setWritePrepareFailedEvent += value;
             }
             remove
             {
-                this.di -= value;
+                this.setWritePrepareFailedEvent -= value;
             }
         }
 
@@ -555,11 +555,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.dj += value;
+                this.setWritePrepareSuccessfulEvent += value;
             }
             remove
             {
-                this.dj -= value;
+                this.setWritePrepareSuccessfulEvent -= value;
             }
         }
 
@@ -567,12 +567,12 @@ namespace ReaderManagement
         {
             if (line.Equals("OK"))
             {
-                TriggerEventInContext<SetWritePrepareEventArgs>(dj, CurrentRequest.Parameters[0] as SetWritePrepareEventArgs);
+                TriggerEventInContext<SetWritePrepareEventArgs>(setWritePrepareSuccessfulEvent, CurrentRequest.Parameters[0] as SetWritePrepareEventArgs);
                 waitForConfirmation = RequestType.None;
             }
             else if (line.StartsWith("ERROR"))
             {
-                TriggerEventInContext<SetWritePrepareEventArgs>(di, CurrentRequest.Parameters[0] as SetWritePrepareEventArgs);
+                TriggerEventInContext<SetWritePrepareEventArgs>(setWritePrepareFailedEvent, CurrentRequest.Parameters[0] as SetWritePrepareEventArgs);
                 waitForConfirmation = RequestType.None;
             }
         }
@@ -594,11 +594,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.dk += value;
+                this.getWritePrepareFailedEvent += value;
             }
             remove
             {
-                this.dk -= value;
+                this.getWritePrepareFailedEvent -= value;
             }
         }
 
@@ -606,11 +606,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.dl += value;
+                this.getWritePrepareSuccessfulEvent += value;
             }
             remove
             {
-                this.dl -= value;
+                this.getWritePrepareSuccessfulEvent -= value;
             }
         }
 
@@ -649,13 +649,13 @@ namespace ReaderManagement
                 // request waiting.
                 if ((CurrentRequest.Parameters[0] as GetWritePrepareEventArgs).Content != null)
                 {
-                    TriggerEventInContext<GetWritePrepareEventArgs>(dl, CurrentRequest.Parameters[0] as GetWritePrepareEventArgs);
+                    TriggerEventInContext<GetWritePrepareEventArgs>(getWritePrepareSuccessfulEvent, CurrentRequest.Parameters[0] as GetWritePrepareEventArgs);
                     waitForConfirmation = RequestType.None;
                 }
             }
             else if (line.StartsWith("ERROR"))
             {
-                TriggerEventInContext<GetWritePrepareEventArgs>(dk, CurrentRequest.Parameters[0] as GetWritePrepareEventArgs);
+                TriggerEventInContext<GetWritePrepareEventArgs>(getWritePrepareFailedEvent, CurrentRequest.Parameters[0] as GetWritePrepareEventArgs);
 
                 waitForConfirmation = RequestType.None;
             }
@@ -680,11 +680,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.dm += value;
+                this.clearWritePrepareFailedEvent += value;
             }
             remove
             {
-                this.dm -= value;
+                this.clearWritePrepareFailedEvent -= value;
             }
         }
 
@@ -692,11 +692,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.dn += value;
+                this.clearWritePrepareSuccessfulEvent += value;
             }
             remove
             {
-                this.dn -= value;
+                this.clearWritePrepareSuccessfulEvent -= value;
             }
         }
 
@@ -704,12 +704,12 @@ namespace ReaderManagement
         {
             if (line.Equals("OK"))
             {
-                TriggerEventInContext<ClearWritePrepareEventArgs>(dn, CurrentRequest.Parameters[0] as ClearWritePrepareEventArgs);
+                TriggerEventInContext<ClearWritePrepareEventArgs>(clearWritePrepareSuccessfulEvent, CurrentRequest.Parameters[0] as ClearWritePrepareEventArgs);
                 waitForConfirmation = RequestType.None;
             }
             else if (line.StartsWith("ERROR"))
             {
-                TriggerEventInContext<ClearWritePrepareEventArgs>(dm, CurrentRequest.Parameters[0] as ClearWritePrepareEventArgs);
+                TriggerEventInContext<ClearWritePrepareEventArgs>(clearWritePrepareFailedEvent, CurrentRequest.Parameters[0] as ClearWritePrepareEventArgs);
                 waitForConfirmation = RequestType.None;
             }
         }
@@ -731,11 +731,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.dp += value;
+                this.writePrepareFailedEvent += value;
             }
             remove
             {
-                this.dp -= value;
+                this.writePrepareFailedEvent -= value;
             }
         }
 
@@ -743,11 +743,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.dq += value;
+                this.writePrepareSuccessfulEvent += value;
             }
             remove
             {
-                this.dq -= value;
+                this.writePrepareSuccessfulEvent -= value;
             }
         }
 
@@ -757,12 +757,12 @@ namespace ReaderManagement
             {
                 // Like ClearReaderMemory, this request has no parameters, so both outcomes are
                 // raised without args.
-                TriggerEventInGuiContext(dq);
+                TriggerEventInGuiContext(writePrepareSuccessfulEvent);
                 waitForConfirmation = RequestType.None;
             }
             else if (line.StartsWith("ERROR"))
             {
-                TriggerEventInGuiContext(dp);
+                TriggerEventInGuiContext(writePrepareFailedEvent);
                 waitForConfirmation = RequestType.None;
             }
         }
@@ -795,11 +795,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.dr += value;
+                this.getDeviceTimeFailedEvent += value;
             }
             remove
             {
-                this.dr -= value;
+                this.getDeviceTimeFailedEvent -= value;
             }
         }
 
@@ -807,11 +807,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.ds += value;
+                this.getDeviceTimeSuccessfulEvent += value;
             }
             remove
             {
-                this.ds -= value;
+                this.getDeviceTimeSuccessfulEvent -= value;
             }
         }
 
@@ -837,18 +837,18 @@ namespace ReaderManagement
             {
                 if ((CurrentRequest.Parameters[0] as GetDeviceTimeEventArgs).Time != null)
                 {
-                    TriggerEventInContext<GetDeviceTimeEventArgs>(ds, CurrentRequest.Parameters[0] as GetDeviceTimeEventArgs);
+                    TriggerEventInContext<GetDeviceTimeEventArgs>(getDeviceTimeSuccessfulEvent, CurrentRequest.Parameters[0] as GetDeviceTimeEventArgs);
                 }
                 else
                 {
-                    TriggerEventInContext<GetDeviceTimeEventArgs>(dr, CurrentRequest.Parameters[0] as GetDeviceTimeEventArgs);
+                    TriggerEventInContext<GetDeviceTimeEventArgs>(getDeviceTimeFailedEvent, CurrentRequest.Parameters[0] as GetDeviceTimeEventArgs);
                 }
 
                 waitForConfirmation = RequestType.None;
             }
             else if (line.StartsWith("ERROR"))
             {
-                TriggerEventInContext<GetDeviceTimeEventArgs>(dr, CurrentRequest.Parameters[0] as GetDeviceTimeEventArgs);
+                TriggerEventInContext<GetDeviceTimeEventArgs>(getDeviceTimeFailedEvent, CurrentRequest.Parameters[0] as GetDeviceTimeEventArgs);
 
                 waitForConfirmation = RequestType.None;
             }
@@ -875,11 +875,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.dt += value;
+                this.setDeviceTimeFailedEvent += value;
             }
             remove
             {
-                this.dt -= value;
+                this.setDeviceTimeFailedEvent -= value;
             }
         }
 
@@ -887,11 +887,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.du += value;
+                this.setDeviceTimeSuccessfulEvent += value;
             }
             remove
             {
-                this.du -= value;
+                this.setDeviceTimeSuccessfulEvent -= value;
             }
         }
 
@@ -899,12 +899,12 @@ namespace ReaderManagement
         {
             if (line.Equals("OK"))
             {
-                TriggerEventInContext<SetDeviceTimeEventArgs>(du, CurrentRequest.Parameters[0] as SetDeviceTimeEventArgs);
+                TriggerEventInContext<SetDeviceTimeEventArgs>(setDeviceTimeSuccessfulEvent, CurrentRequest.Parameters[0] as SetDeviceTimeEventArgs);
                 waitForConfirmation = RequestType.None;
             }
             else if (line.StartsWith("ERROR"))
             {
-                TriggerEventInContext<SetDeviceTimeEventArgs>(dt, CurrentRequest.Parameters[0] as SetDeviceTimeEventArgs);
+                TriggerEventInContext<SetDeviceTimeEventArgs>(setDeviceTimeFailedEvent, CurrentRequest.Parameters[0] as SetDeviceTimeEventArgs);
                 waitForConfirmation = RequestType.None;
             }
         }
@@ -938,11 +938,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.dv += value;
+                this.getOptionFlagFailedEvent += value;
             }
             remove
             {
-                this.dv -= value;
+                this.getOptionFlagFailedEvent -= value;
             }
         }
 
@@ -950,11 +950,11 @@ namespace ReaderManagement
         {
             add
             {
-                this.dw += value;
+                this.getOptionFlagSuccessfulEvent += value;
             }
             remove
             {
-                this.dw -= value;
+                this.getOptionFlagSuccessfulEvent -= value;
             }
         }
         #endregion
