@@ -385,7 +385,6 @@ namespace ReaderManagement
                     for (int i = rfidReaderList.Count - 1; i >= 0; i--)
                     {
                         rfidReaderList[i].CloseSerialPort();
-                        String tmpPort = rfidReaderList[i].PortName;
                         rfidReaderList.RemoveAt(i);
                         OnReaderListChanged(new LFReaderListChangedEventArgs(serial, ReaderListAction.ReaderRemoved, null));
                     }
@@ -456,18 +455,18 @@ namespace ReaderManagement
         /// </summary>
         public void AddDefaultReaderTypesToList()
         {
-            byte[] tmp11011 =
+            byte[] omk11012 =
             {
                 0x09, 0x3e, 0x8a, 0x46, 0x10, 0x00, 0x15, 0x00      
             };
             //OMK 11012 - TIRIS Universal-Balun MDR-2
-            readerTypesList.Add(tmp11011);
-            byte[] tmp11010 =
+            readerTypesList.Add(omk11012);
+            byte[] omk11010 =
             {
                 0x09, 0x3e, 0x8a, 0x46, 0x0d, 0x00, 0x12, 0x00       
             };
             //OMK 11010 - TIRIS Universal-Balun MDR - 2
-            readerTypesList.Add(tmp11010);
+            readerTypesList.Add(omk11010);
         }
     }
 }

@@ -286,12 +286,10 @@ namespace ReaderManagement
 		{
 			try
 			{
-				{
 				// A bare line end first, then a pause, before the identify command is sent.
 				sp.Write("\r\n");
 				Thread.Sleep(100);
 				sp.Write("ATI\r\n");
-			}
 			}
 			catch (Exception) {return false;}
 			// wait, if something is sent back from the reader
@@ -302,9 +300,11 @@ namespace ReaderManagement
 			{
 				Thread.Sleep(SEARCH_CYCLE_WAIT);
 
-				try { if (sp.BytesToRead > 0)
+				try
 				{
-				sb += sp.ReadExisting();} }
+					if (sp.BytesToRead > 0)
+						sb += sp.ReadExisting();
+				}
 				catch (Exception) { }
 
 				// Only complete lines ending in \r are compared; a partial line stays in sb until
@@ -340,7 +340,7 @@ namespace ReaderManagement
 			}
 			return false;
 		}
-	    private void CloseSerialPort(SerialPort sp)
+		private void CloseSerialPort(SerialPort sp)
 		{
 			try
 			{
@@ -376,8 +376,11 @@ namespace ReaderManagement
 
 				// All waiting bytes are drained each cycle; a read error just leaves what was
 				// collected so far.
-				try { while (sp.BytesToRead > 0) {
-						byteList.Add((byte)sp.ReadByte()); }}
+				try
+				{
+					while (sp.BytesToRead > 0)
+						byteList.Add((byte)sp.ReadByte());
+				}
 				catch (Exception) {}
 
 				// if something has been recevied, the reader is detected

@@ -70,7 +70,7 @@ namespace ReaderManagement
         private ServiceControllerStatus lastServiceControllerStatus;
 
         // Holds the list of current device bridges
-        private Dictionary<string, DeviceBridge> deviceBriges = new Dictionary<string, DeviceBridge>();
+        private Dictionary<string, DeviceBridge> deviceBridges = new Dictionary<string, DeviceBridge>();
 
         // Holds the fpOpenConnector specification parameters (e.g. maximal reader count it can handle)
         private Dictionary<string, string> fpOpenConnector = new Dictionary<string, string>();
@@ -365,8 +365,8 @@ namespace ReaderManagement
         {
             // The lock only guards the swap of the reference. Callers get the live dictionary and
             // use it without any lock.
-            get { lock (deviceBriges) { return deviceBriges; } }
-            set { lock (deviceBriges) { deviceBriges = value; } }
+            get { lock (deviceBridges) { return deviceBridges; } }
+            set { lock (deviceBridges) { deviceBridges = value; } }
         }
 
 
