@@ -102,7 +102,7 @@ namespace ReaderManagement
             {
                 // Firmware older than 2.06 takes the single numeric scan mode, so scanning is
                 // switched off with mode 0 instead of the per-flag overload.
-                ChangeScanMode((short)0);
+                ChangeScanMode(0);
             }
         }
 
@@ -625,7 +625,7 @@ namespace ReaderManagement
             }
             // The key is the number of queries joined in this command. The identifier goes with
             // the request so the result event can carry it back.
-            AddRequestToQueue(new Request(new KeyValuePair<int, string>(register.Length, ReadConfigRegisterCommand), RequestType.ReadConfigRegister, (Object[])null, identifier), priority);
+            AddRequestToQueue(new Request(new KeyValuePair<int, string>(register.Length, ReadConfigRegisterCommand), RequestType.ReadConfigRegister, null, identifier), priority);
         }
 
         /// <summary>

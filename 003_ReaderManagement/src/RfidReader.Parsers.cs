@@ -1314,7 +1314,7 @@ namespace ReaderManagement
             {
                 // Each nibble is 4b5b encoded into the low 5 bits, and its position in the packet,
                 // 0 to 7, goes into the top 3 bits; the low nibble comes before the high one.
-                outBytes[i * 2 + 1] = (byte)(encode_4b5b((byte)(firmware[CurrentUpdatePacket * 4 + i] & (byte)0x0F)) | (i * 2) << 5);
+                outBytes[i * 2 + 1] = (byte)(encode_4b5b((byte)(firmware[CurrentUpdatePacket * 4 + i] & 0x0F)) | (i * 2) << 5);
                 outBytes[i * 2 + 2] = (byte)(encode_4b5b((byte)(firmware[CurrentUpdatePacket * 4 + i] >> 4)) | (i * 2 + 1) << 5);
             }
             outBytes[length * 2 + 1] = bEndUpdate[1];
